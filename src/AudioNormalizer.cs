@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using NAudio.Wave;
+
+/// <summary>
+/// Automatic gain control with a ramp from the previous gain to the new one.
+/// </summary>
+internal sealed class AudioNormalizer
+{
+	private float gain = 1;
+	private ElapsedTimer timer = new ElapsedTimer();
+	public AudioNormalizer()
+	{
+	}
+
+	public void Normalize(byte[] buf, WaveFormat format)
+	{
+		NormalizeBuffer(buf, 0, buf.Length, format);
+	
+	}
+
+	public void NormalizeBuffer(byte[] buf, int offset, int count, WaveFormat format)
+	{
+		// Only the positive peak is measured, so mostly negative buffers can receive too much
+		// gain.
+		short maxSample = -32768;
+
+		short sample = 0;
+
+		for (int i = offset; i < count + offset; i += 2)
+		{
+			sample    = (short)((buf[i + 1] << 8) | buf[i + 0]);
+			maxSample = Math.Max(sample, maxSample);
+		}
+
+		// Gain is clamped to 1..8, aiming the peak at 13106.8, which is 40% of full scale. A peak
+		// of 3276 gives about 4. A zero or negative peak gives a negative or infinite ratio, which
+		// clamps to gain 1.
+		float newGain = Math.Max(1, Math.Min(13106.8f / maxSample, 8));
+
+		if (newGain > 1)
+		{
+			// The ramp lasts 50 ms when gain drops and 100 ms when it rises, for example 800 or
+			// 1600 samples at 16 kHz.
+			var attackSamples = (int)(format.SampleRate * (newGain < this.gain ? 0.05 : 0.1));
+			var currentGain   = 0f;
+
+			for (var i = offset; i < count + offset; i += 2)
+			{
+				sample      = (short)((buf[i + 1] << 8) | buf[i + 0]);
+				currentGain += 1.0f / attackSamples;
+				if (currentGain > 1)
+				{
+					currentGain = 1;
+				}
+				// The product is cast straight to short without saturation, so out-of-range values
+				// wrap around.
+				sample      = (short)(sample * (newGain * currentGain + this.gain * (1d - currentGain)));
+				buf[i + 1]  = (byte)(sample >> 8);
+				buf[i + 0]  = (byte)(sample & 0xFF);
+			}
+		}
+		// The new gain is stored even when gain 1 means the buffer is left unscaled.
+		this.gain = newGain;
+		Trace.WriteLine(newGain);
+	}
+
+	public void ApplyMovingAverage(byte[] buf, int summ)
+	{
+		// Moving average over the last summ samples; the window starts zero-filled, so the first
+		// outputs are attenuated.
+		short[] bufSharp = new short[summ];
+		var pos = 0;
+		for (var i = 0; i < buf.Length; i += 2)
+		{
+			var sample = (short)((buf[i + 1] << 8) | buf[i + 0]);
+			bufSharp[pos++ % bufSharp.Length] = sample;
+			double total = bufSharp.Length;
+			int targetSample = 0;
+			for (var c = 0; c < summ; c++)
+			{
+				targetSample += bufSharp[c];
+			}
+			sample      = (short)(targetSample / total);
+			buf[i + 1] = (byte)(sample >> 8);
+			buf[i]     = (byte)(sample & 0xFF);
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+
+namespace AudioNote.UI {
+  public sealed partial class SetTimeConfirmWindow : Window {
+    /// <summary>
+    /// Sets DialogResult so the caller's ShowDialog returns true; setting it also closes the
+    /// window.
+    /// </summary>
+    void Yes_Click(object sender, RoutedEventArgs e) {
+      DialogResult = true;
+      Close();
+    }
+
+    void No_Click(object sender, RoutedEventArgs e) {
+      DialogResult = false;
+      Close();
+    }
+  }
+}

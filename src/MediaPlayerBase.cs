@@ -1,0 +1,98 @@
+using System;
+
+/// <summary>
+/// Inteface to playback object
+/// </summary>
+public abstract class MediaPlayerBase : IPlaybackListener
+{
+
+	/// <summary>
+	/// Path to file
+	/// </summary>
+	string _path;
+
+	/// <summary>
+	/// Held weakly so the player does not keep its listener alive; events are dropped once the
+	/// listener is collected.
+	/// </summary>
+	WeakReference _playbackStoped;
+
+
+
+	/// <summary>
+	/// Save file path
+	/// </summary>
+	public virtual void SetSource(string path)
+	{
+		this._path = path;
+	}
+
+
+	/// <summary>
+	/// Start playback
+	/// </summary>
+	public abstract void Play2();
+
+	/// <summary>
+	/// Pause playback
+	/// </summary>
+	public abstract void Pause2();
+
+	/// <summary>
+	/// Go to position
+	/// </summary>
+	public abstract void Seek(double Seconds, bool AutoOverload);
+
+	/// <summary>
+	/// Get total length of file in seconds
+	/// </summary>
+	public abstract double GetTotalTime();
+
+	/// <summary>
+	/// Get current time position
+	/// </summary>
+	public abstract double GetTime();
+
+	public virtual string GetSource()
+	{
+		return _path;
+	}
+
+	/// <summary>
+	/// Is it playing?
+	/// </summary>
+	public abstract bool IsPlaying();
+
+	/// <summary>
+	/// Is it ready for playback?
+	/// </summary>
+	public abstract bool IsReady();
+
+	public abstract bool CanLoop();
+	public abstract bool HasError();
+
+	public void SetListener(IPlaybackListener saver)
+	{
+		this._playbackStoped = new WeakReference(saver);
+	}
+
+	/// <summary>
+	/// Forwards to the listener only while it is still alive.
+	/// </summary>
+	public virtual void PlaybackStopped(bool dontDelete)
+	{
+		if (this._playbackStoped != null && this._playbackStoped.IsAlive)
+		{
+			((IPlaybackListener)this._playbackStoped.Target).PlaybackStopped(dontDelete);
+		}
+	}
+	public virtual void PlaybackError(object ev)
+	{
+		if (this._playbackStoped != null && this._playbackStoped.IsAlive)
+		{
+			((IPlaybackListener) this._playbackStoped.Target).PlaybackError(ev);
+		}
+	}
+
+	public abstract void Dispose();
+}
