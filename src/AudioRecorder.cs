@@ -40,7 +40,7 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 		this._waveIn.DataAvailable += WaveIn_DataAvailable;
 		// Fires RecordingFailed only if the writer is still open, so a stop made through
 		// StopRecording, which clears the writer first, is not reported as a failure.
-		this._waveIn.RecordingStopped += (object s, EventArgs e) =>
+		this._waveIn.RecordingStopped += (object s, StoppedEventArgs e) =>
 		{
 			if (this._writer != null)
 			{

@@ -10,7 +10,7 @@ sealed class DataChunk
 
     public DataChunk(Stream s)
     {
-        var reader = new EndianBinaryReader(s, EndianBinaryReader.ByteOrder.Little);
+        var reader = new EndianBinaryReader(s, EndianBinaryReader.ByteOrder.LittleEndian);
 
         Length = reader.ReadOrderedUInt32();
     }

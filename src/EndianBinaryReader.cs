@@ -3,6 +3,12 @@ using System.IO;
 
 internal sealed partial class EndianBinaryReader : System.IO.BinaryReader
 {
+    public enum ByteOrder
+    {
+        LittleEndian,
+        BigEndian
+    }
+
     /// <summary>
     /// Values are returned as the base reader reads them when Order is BigEndian, and byte-reversed
     /// otherwise.

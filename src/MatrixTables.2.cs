@@ -1,9 +1,6 @@
 using System;
 
 static partial class MatrixTables {
-	
-	public static readonly float[][] PrimaryGlyphWidths = null;
-	public static float[][] SecondaryGlyphWidths = null;
 
 	// text transformation utils
 	public static double[] ComputePagePositions(int[] positions, String text, double secondsPerChar, int collumns)	{

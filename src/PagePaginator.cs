@@ -73,13 +73,13 @@ internal sealed class PagePaginator : DocumentPaginator
             // running sum of scaled heights.
             if (SessionBase.PdfPath != null && SessionBase.CurrentNote.Caption != null)
             {
-                pageCount = MainWindow.Instance.act.PageCount();
+                pageCount = MainWindow.Instance.PdfViewer.PageCount();
                 pageBreaks = new List<double>();
                 pageBreaks.Add(0d);
                 double offset = 0d;
                 for (int i = 0; i < pageCount; i++)
                 {
-                    pageBreaks.Add(MainWindow.Instance.act.PageHeight(i) * scale + offset);
+                    pageBreaks.Add(MainWindow.Instance.PdfViewer.PageHeight(i) * scale + offset);
                     offset = pageBreaks[i + 1];
                 }
             }

@@ -28,7 +28,7 @@ public sealed class Playlist : MediaPlayerBase
     public void LoadPaths(string[] inputs)
     {
         // Closing first drops every old track before the new list is loaded.
-        Close();
+        Dispose();
         ElapsedTimer log = new ElapsedTimer();
         log.Start("Opening");
 
@@ -41,10 +41,10 @@ public sealed class Playlist : MediaPlayerBase
         log.StopAndTrace();
     }
 
-    public override void Close()
+    public override void Dispose()
     {
         foreach (MediaPlayerBase p in players)
-            p.Close();
+            p.Dispose();
 
         Reset();
     }
@@ -92,7 +92,7 @@ public sealed class Playlist : MediaPlayerBase
     public override void Play2()
     {
         // At the end, or within one second of the last track's end, play starts over from zero.
-        if (reachedEnd || (currentPlayer == players.Count - 1 && players[currentPlayer].GetDuration() - players[currentPlayer].GetPlaybackPosition() < 1))
+        if (reachedEnd || (currentPlayer == players.Count - 1 && players[currentPlayer].GetTotalTime() - players[currentPlayer].GetTime() < 1))
         {
             Seek(0);
         }
@@ -115,7 +115,7 @@ public sealed class Playlist : MediaPlayerBase
         }
 
         log.Start("Evaluating Duration");
-        double length = GetDuration();
+        double length = GetTotalTime();
         // Does nothing while any track's duration is unknown.
         if (length < 0)
             return;
@@ -123,7 +123,7 @@ public sealed class Playlist : MediaPlayerBase
         if (inputTime > length)
         {
             reachedEnd = true;
-            inputTime = GetDuration();
+            inputTime = GetTotalTime();
         }
 
         log.Start("finding correct file");
@@ -135,9 +135,9 @@ public sealed class Playlist : MediaPlayerBase
         for (; currentFile < players.Count; currentFile++)
         {
             
-            if (inputTime <= pastTime + players[currentFile].GetDuration())
+            if (inputTime <= pastTime + players[currentFile].GetTotalTime())
                 break;
-            pastTime += players[currentFile].GetDuration();
+            pastTime += players[currentFile].GetTotalTime();
         }
         
         log.Start("checking if playing");
@@ -171,12 +171,12 @@ public sealed class Playlist : MediaPlayerBase
         return players[currentPlayer].CanLoop();
     }
 
-    public override double GetDuration()
+    public override double GetTotalTime()
     {
         double result = 0;
         double duration = 0;
         foreach (MediaPlayerBase p in players) {
-            duration = p.GetDuration();
+            duration = p.GetTotalTime();
             if (duration <= 0) {
                 // One track with an unknown duration makes the total unknown (-1).
                 return -1;
@@ -186,19 +186,19 @@ public sealed class Playlist : MediaPlayerBase
         return result;
     }
 
-    public override double GetPlaybackPosition()
+    public override double GetTime()
     {
         if (currentPlayer < 0)
             return -1;
         if (reachedEnd)
-            return GetDuration();
+            return GetTotalTime();
         double pos = 0;
         //calculate all previous times
         for (int i = currentPlayer - 1; i >= 0; i--)
         {
-            pos += players[i].GetDuration();
+            pos += players[i].GetTotalTime();
         }
-        return pos + players[currentPlayer].GetPlaybackPosition();
+        return pos + players[currentPlayer].GetTime();
     }
 
     public override bool IsPlaying()

@@ -10,6 +10,14 @@ internal sealed class PlaylistEntry : IEquatable<PlaylistEntry>
 	private int IndexValue;
 	private string TitleValue;
 
+	public PlaylistEntry(bool active, HighlightKind source, int index, string title)
+	{
+		ActiveValue = active;
+		SourceValue = source;
+		IndexValue = index;
+		TitleValue = title;
+	}
+
 	public bool GetActive()
 	{
 		return ActiveValue;

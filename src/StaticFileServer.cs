@@ -51,7 +51,7 @@ public sealed class StaticFileServer
 			try
 			{
 				ls_listener = new HttpListener();
-				ls_listener.Prefixes.Add(string.Format("http://localhost:{0}/=", Port));
+				ls_listener.Prefixes.Add(string.Format("http://localhost:{0}/", Port));
 				ls_listener.Start();
 				break;  //successfully bound to port
 			}

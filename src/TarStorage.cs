@@ -50,7 +50,7 @@ internal sealed class TarStorage : SessionBase
         return path;
     }
 
-    protected override void LoadFile(string path)
+    protected override void OpenNote(string path)
     {
         bool noteFound = false;
         Dictionary<string, string> entries = new Dictionary<string, string>();

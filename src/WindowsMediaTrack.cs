@@ -40,7 +40,7 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
         }
     }
 
-    public override void Close()
+    public override void Dispose()
     {
         player.close();
         player = null;
@@ -96,7 +96,7 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
         }
     }
 
-    public override double GetDuration()
+    public override double GetTotalTime()
     {
         // Cached after the first good read so later calls skip the player.
         if(realDuration > -1)
@@ -113,7 +113,7 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
         }
     }
 
-    public override double GetPlaybackPosition()
+    public override double GetTime()
     {
         return player.controls.currentPosition;
     }

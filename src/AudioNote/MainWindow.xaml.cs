@@ -21,7 +21,7 @@ using AudioNote.Properties;
 using AudioNote.Proxy;
 using AudioNote.UI;
 using Microsoft.Win32;
-using User;
+using FileFolderOpenDialog;
 
 namespace AudioNote
 {
@@ -328,7 +328,7 @@ namespace AudioNote
 				}
 			}
 
-			playlist.__ncbc38e8f06f87c0e5edbd871();
+			playlist.Dispose();
 			SessionBase.ClearWorkDirectory();
 			Settings.Default.Save();
 			base.OnClosing(eventArgs);
@@ -548,7 +548,7 @@ namespace AudioNote
 		{
 			// A negative value is replaced by the note's stored Scale, so a note can show its
 			// total length even before the playlist reports one.
-			double duration = playlist.__n47e3e91bcafd0d7202adacd8();
+			double duration = playlist.GetTotalTime();
 			if (duration < 0)
 				duration = SessionBase.CurrentNote.Scale;
 
@@ -592,7 +592,7 @@ namespace AudioNote
 
 			// The slider is moved while busy so that OnPlaybackSliderChanged does not treat this
 			// update as a user seek.
-			double position = playlist.__nc48fdc0a72b92af9e8edfe53();
+			double position = playlist.GetTime();
 			bool wasBusy = IsBusy();
 			SetBusy(true);
 			PlaybackSlider.Maximum = duration;
@@ -748,13 +748,13 @@ namespace AudioNote
 		/// </summary>
 		protected void OnForwardClicked(object eventSender, RoutedEventArgs eventArgs)
 		{
-			playlist.Seek(playlist.__nc48fdc0a72b92af9e8edfe53() + 10, false);
+			playlist.Seek(playlist.GetTime() + 10, false);
 			stopWatch_Tick(null, null);
 		}
 
 		protected void OnRewindClicked(object eventSender, RoutedEventArgs eventArgs)
 		{
-			playlist.Seek(playlist.__nc48fdc0a72b92af9e8edfe53() - 10, false);
+			playlist.Seek(playlist.GetTime() - 10, false);
 			stopWatch_Tick(null, null);
 		}
 
@@ -790,7 +790,7 @@ namespace AudioNote
 		{
 			m_PerformanceData.Start(StringTable.mq(1060274589));
 			double timeToRestore = (eventSender == PlaybackSlider) ?
-				PlaybackSlider.Value : playlist.__nc48fdc0a72b92af9e8edfe53();
+				PlaybackSlider.Value : playlist.GetTime();
 
 			m_PerformanceData.Start(StringTable.mq(1060274571));
 			SetBusy(true);
@@ -842,13 +842,13 @@ namespace AudioNote
 
 			if (recorder.IsRecording())
 			{
-				double duration = playlist.__n47e3e91bcafd0d7202adacd8();
+				double duration = playlist.GetTotalTime();
 				if (duration == -1)
 					duration = SessionBase.CurrentNote.Scale;
 				return recorder.elapsedSeconds + duration;
 			}
 
-			return playlist.__nc48fdc0a72b92af9e8edfe53();
+			return playlist.GetTime();
 		}
 
 		/// <summary>
@@ -917,7 +917,7 @@ namespace AudioNote
 			if (eventSender == TouchToggle)
 			{
 				TouchPad.SetSelectionMode(true);
-				TouchPad.UpdateMatchesAt(playlist.__nc48fdc0a72b92af9e8edfe53());
+				TouchPad.UpdateMatchesAt(playlist.GetTime());
 			}
 			else
 				TouchPad.SetSelectionMode(false);
@@ -949,7 +949,7 @@ namespace AudioNote
 		/// </summary>
 		protected void CanExecuteSetTime(object sender, CanExecuteRoutedEventArgs e)
 		{
-			e.CanExecute = !IsBusy() && playlist != null && playlist.__n47e3e91bcafd0d7202adacd8() > 0 &&
+			e.CanExecute = !IsBusy() && playlist != null && playlist.GetTotalTime() > 0 &&
 				recorder != null && !recorder.IsRecording() &&
 				((currentTool == InkToggle && InkPad.GetSelectedStrokes().Count > 0) ||
 				(currentTool == TextToggle && TextPad.SelectedText.Length > 0));
@@ -1732,7 +1732,7 @@ namespace AudioNote
 				Window.SetBusy(true);
 				Window.SetEditingTool(Window.TouchToggle, null);
 				UndoManager.Reset();
-				Window.playlist.__ncbc38e8f06f87c0e5edbd871();
+				Window.playlist.Dispose();
 
 				Worker = new BackgroundWorker();
 				Worker.DoWork += LoadWork;
@@ -1871,7 +1871,7 @@ namespace AudioNote
 		{
 			try
 			{
-				playlist.__ncbc38e8f06f87c0e5edbd871();
+				playlist.Dispose();
 				SetBusy(true);
 				UndoManager.Reset();
 				SessionBase.StartNewSession();
@@ -2196,8 +2196,8 @@ namespace AudioNote
 				UndoManager.Reset();
 				// The position is kept so the reloaded playlist can return to it. A negative value
 				// skips the seek.
-				positionBeforeSave = playlist.__nc48fdc0a72b92af9e8edfe53();
-				playlist.__ncbc38e8f06f87c0e5edbd871();
+				positionBeforeSave = playlist.GetTime();
+				playlist.Dispose();
 
 				if (path == null)
 					SessionBase.Execute(closing);
@@ -3151,7 +3151,7 @@ namespace AudioNote
 				BackgroundWorker worker = new BackgroundWorker();
 				// The playlist is released before the worker rewrites the audio, and reloaded when
 				// the worker finishes, whether or not it failed.
-				playlist.__ncbc38e8f06f87c0e5edbd871();
+				playlist.Dispose();
 
 				worker.DoWork += new DoWorkEventHandler((sender, e) =>
 				{

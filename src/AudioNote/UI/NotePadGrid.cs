@@ -45,15 +45,15 @@ namespace AudioNote.UI
 			var paper = SessionBase.CurrentNote != null ? SessionBase.CurrentNote.Paper : Properties.Settings.Default.DefaultPaper;
 
 			Background = (
-				paper == NoteDocument.PaperStyle.Yellow ? new SolidColorBrush(Color.FromArgb(255, 243, 243, 146)) :
+				paper == NoteDocument.PaperStyle.YellowLined ? new SolidColorBrush(Color.FromArgb(255, 243, 243, 146)) :
 				System.Windows.Media.Brushes.White);
 
 			base.OnRender(dc);
 			// Half the pen thickness moves one-pixel lines onto pixel centres, e.g. 0.5 for
 			// thickness 1, so they don't blur across two rows.
 			var penOffset = _smallLinePen.Thickness / 2;
-			var pen0 = paper == NoteDocument.PaperStyle.Yellow ? _smallLinePenYellow : _smallLinePen;
-			var pen1 = paper == NoteDocument.PaperStyle.Yellow ? _largeLinePenYellow : _largeLinePen;
+			var pen0 = paper == NoteDocument.PaperStyle.YellowLined ? _smallLinePenYellow : _smallLinePen;
+			var pen1 = paper == NoteDocument.PaperStyle.YellowLined ? _largeLinePenYellow : _largeLinePen;
 
 			// In the designer, fixed values are used: a line height of 20 and a height of 600.
 			var inDesignMode = System.ComponentModel.DesignerProperties.GetIsInDesignMode(this);

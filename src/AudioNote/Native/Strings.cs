@@ -1,0 +1,11 @@
+namespace AudioNote.Native
+{
+    /// <summary>
+    /// Messages of the PDF viewer.
+    /// </summary>
+    internal static class Strings
+    {
+        internal const string PDFViewerForbiddenFolders = "PDF files in system folders cannot be opened.";
+        internal const string PDFViewerUnexpectedGhostScriptOutput = "The PDF tool did not report a page size.";
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Globalization;
+
+namespace AudioNote
+{
+    internal static class Usefuls
+    {
+        /// <summary>
+        /// Prefix of a key that names a byte range inside a file.
+        /// </summary>
+        internal const string FileScheme = "res:";
+    }
+}
+
+/// <summary>
+/// Names a byte range of a file: Length holds the range's offset and Timestamp its byte count.
+/// The text form is "res:offset:count:name:path", the name escaped and the path last, so that the
+/// path may hold ':' and '\'.
+/// </summary>
+internal sealed class CacheKey
+{
+    internal string Path;
+    internal long Length;
+    internal long Timestamp;
+    internal string Name;
+
+    internal CacheKey(string path, long offset, long count, string name)
+    {
+        Path = path;
+        Length = offset;
+        Timestamp = count;
+        Name = name;
+    }
+
+    public override string ToString()
+    {
+        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2}:{3}:{4}", AudioNote.Usefuls.FileScheme, Length, Timestamp, Uri.EscapeDataString(Name), Path);
+    }
+
+    internal static CacheKey Parse(string key)
+    {
+        string[] parts = key.Substring(AudioNote.Usefuls.FileScheme.Length).Split(new char[] { ':' }, 4);
+        return new CacheKey(parts[3], long.Parse(parts[0], CultureInfo.InvariantCulture), long.Parse(parts[1], CultureInfo.InvariantCulture), Uri.UnescapeDataString(parts[2]));
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Kind of list marker on a line; the values follow the three bullet buttons.
+/// </summary>
+internal enum HighlightKind
+{
+    NONE,
+    NUMBER,
+    LETTER
+}

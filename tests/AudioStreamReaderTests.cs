@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class AudioStreamReaderTests
+{
+    [Fact]
+    public void DecodesAnIma4RecordingToPcm()
+    {
+        byte[] file = Recordings.Caff("caff", "ima4", Recordings.Packet(0x07));
+        using (AudioStreamReader reader = new AudioStreamReader(new MemoryStream(file)))
+        {
+            Assert.Equal(8000, reader.WaveFormat.SampleRate);
+            Assert.Equal(16, reader.WaveFormat.BitsPerSample);
+            Assert.Equal(1, reader.WaveFormat.Channels);
+            Assert.Equal(128, reader.Length);
+
+            byte[] buffer = new byte[4096];
+            Assert.Equal(128, reader.Read(buffer, 0, buffer.Length));
+            short[] samples = new short[64];
+            Buffer.BlockCopy(buffer, 0, samples, 0, 128);
+            // Code 7 then zeros: the step grows to index 8 and falls back one index a sample.
+            Assert.Equal(new short[] { 16395, 16397, 16398, 16399, 16400, 16401, 16402, 16403, 16404, 16404 }, samples.Take(10));
+            Assert.Equal(16404, samples[63]);
+            Assert.Equal(128, reader.Position);
+            Assert.Equal(0, reader.Read(buffer, 0, buffer.Length));
+        }
+    }
+
+    [Fact]
+    public void RefusesOtherFilesAndFormats()
+    {
+        Exception notCaff = Assert.Throws<Exception>(() => new AudioStreamReader(new MemoryStream(Recordings.Caff("RIFF", "ima4"))));
+        Assert.Equal(Localization.Strings.ErrFileIsNotWAV, notCaff.Message);
+        Exception notIma4 = Assert.Throws<Exception>(() => new AudioStreamReader(new MemoryStream(Recordings.Caff("caff", "lpcm"))));
+        Assert.Equal(Localization.Strings.ErrInvalidsWAV, notIma4.Message);
+    }
+}
