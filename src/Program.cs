@@ -16,8 +16,9 @@ internal static class AppLauncher
     /// </summary>
     [STAThread]
     [DebuggerNonUserCode()]
-    private static void Run()
+    private static void Main()
     {
+        EmbeddedAssemblyResolver.Register();
         AudioNote.App.Main();
     }
 }

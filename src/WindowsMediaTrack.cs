@@ -9,6 +9,15 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
 
     double realDuration = -1;
 
+    public WindowsMediaTrack()
+    {
+        player = new WMPLib.WindowsMediaPlayer();
+        player.PositionChange += OnPositionChange;
+        player.PlayStateChange += OnPlayStateChange;
+        player.MediaError += OnMediaError;
+        player.OpenStateChange += OnOpenStateChange;
+    }
+
     public override void SetSource(string inputFile)
     {
         base.SetSource(inputFile);

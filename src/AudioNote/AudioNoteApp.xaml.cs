@@ -120,6 +120,16 @@ namespace AudioNote
             }
         }
 
+        /// <summary>
+        /// Crashes are reported from here on, and the main window opens.
+        /// </summary>
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            AppDomain.CurrentDomain.UnhandledException += HandleCrash;
+            new MainWindow().Show();
+        }
+
         private void HandleCrash(Object sender, UnhandledExceptionEventArgs e)
         {
             // A build whose revision is 0 reports nothing, so only builds with a non-zero revision

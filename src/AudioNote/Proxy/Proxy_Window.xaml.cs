@@ -16,6 +16,11 @@ namespace AudioNote.Proxy
         /// </summary>
         public static bool ProxyApplied;
         
+        public ProxySettings() {
+            InitializeComponent();
+            UseProxyCheckBox.IsChecked = Properties.Settings.Default.SaveProxySettings;
+        }
+        
         /// <summary>
         /// Resolves the system proxy for one sample https address and rebuilds it with the given
         /// credentials, so every later WebRequest that uses the default proxy sends them.
@@ -53,6 +58,7 @@ namespace AudioNote.Proxy
         /// </summary>
         private void btnOK_Click(object sender, RoutedEventArgs e) {
             ApplyProxy(this.UserNameBox.Text, this.PasswordBox.Password);
+            Properties.Settings.Default.SaveProxySettings = UseProxyCheckBox.IsChecked == true;
             if (Properties.Settings.Default.SaveProxySettings) {
                 Properties.Settings.Default.ProxyUser = UserNameBox.Text;
                 // The settings setter protects this with the current user's DPAPI key before it is

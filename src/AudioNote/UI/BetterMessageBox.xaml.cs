@@ -14,6 +14,10 @@ namespace AudioNote.UI {
         [return: MarshalAs(UnmanagedType.Bool)]
         static extern bool MessageBeep(uint type);
 
+        public BetterMessageBox() {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// Closing by the window's close button never runs this handler, so the result stays None
         /// in that case.

@@ -59,6 +59,22 @@ namespace AudioNote.UI {
             // Row pitch is used to place the highlight bitmaps. It is fixed here, so later font
             // changes are not reflected.
             LineHeight = FontSize * FontFamily.LineSpacing;
+            if (MatrixTables.SecondaryGlyphWidths == null) {
+                // Advance widths in em from the pad's own typeface, one block of 256 per high byte;
+                // a character without a glyph takes glyph 0's width.
+                GlyphTypeface glyphs;
+                new Typeface(FontFamily, FontStyle, FontWeight, FontStretch).TryGetGlyphTypeface(out glyphs);
+                float[][] widths = new float[256][];
+                for (int block = 0; block < widths.Length; block++) {
+                    widths[block] = new float[256];
+                    for (int c = 0; c < 256; c++) {
+                        ushort glyph;
+                        glyphs.CharacterToGlyphMap.TryGetValue(block << 8 | c, out glyph);
+                        widths[block][c] = (float)glyphs.AdvanceWidths[glyph];
+                    }
+                }
+                MatrixTables.SecondaryGlyphWidths = widths;
+            }
             base.OnInitialized(e);
         }
 

@@ -20,6 +20,10 @@ namespace AudioNote.UI {
             CloseButton.Click += (a, b) => {
                 Close();
             };
+
+            Closed += (a, b) => {
+                Properties.Settings.Default.HideDemoMessage = DontShowAgainBox.IsChecked == true;
+            };
         }
     }
 }

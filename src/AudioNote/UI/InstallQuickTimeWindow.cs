@@ -5,6 +5,11 @@ namespace AudioNote.UI
 {
 	public sealed partial class InstallQuickTimeWindow : Window
 	{
+		public InstallQuickTimeWindow()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Opens the download page through the shell. The returned process handle is disposed
 		/// straight away.

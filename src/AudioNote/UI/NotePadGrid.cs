@@ -31,7 +31,7 @@ namespace AudioNote.UI
 		protected override void OnInitialized(EventArgs e)
 		{
 			base.OnInitialized(e);
-			Normal = (BetterTextBox)FindName("Normal");
+			Normal = (BetterTextBox)FindName("TextPad");
 			Text_ = (TextBox)FindName("Text");
 			_smallLinePen = new Pen(new SolidColorBrush(Color.FromArgb(102, 0, 0, 255)), 1);
 			_smallLinePenYellow = new Pen(new SolidColorBrush(Color.FromArgb(153, 0, 0, 255)), 1);

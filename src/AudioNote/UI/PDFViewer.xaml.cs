@@ -14,6 +14,11 @@ namespace AudioNote.UI
 	/// </summary>
 	public partial class PDFViewer : UserControl
 	{
+		public PDFViewer()
+		{
+			InitializeComponent();
+		}
+
 		public void Close() { Container.Children.Clear(); MinHeight = 0; }
 		public int PageCount() { return Container.Children.Count; }
 		/// <summary>
@@ -66,9 +71,8 @@ namespace AudioNote.UI
 			var match = Regex.Match(output, regex);
 			if (!match.Success) throw new Exception(Strings.PDFViewerUnexpectedGhostScriptOutput);
 
-			var pageCount = int.Parse(match.Groups[1].Value);
-			var width = double.Parse(match.Groups[2].Value);
-			var height = double.Parse(match.Groups[3].Value);
+			var width = double.Parse(match.Groups[1].Value);
+			var height = double.Parse(match.Groups[2].Value);
 			using (var process = new Process())
 			{
 				process.StartInfo.RedirectStandardOutput = true;

@@ -9,6 +9,10 @@ namespace AudioNote.UI {
   public partial class Search : UserControl {
     public BetterTextBox textPad;
     public static RoutedUICommand FindNext = new RoutedUICommand(NoteStrings.FindNext_Radio, NoteStrings.FindNext_Key, typeof(Search), new InputGestureCollection());
+
+    public Search() {
+      InitializeComponent();
+    }
     
     void PossiblyFocusFindTextBox(object ignore, DependencyPropertyChangedEventArgs e){
       if(SearchTextBox.IsVisible)

@@ -25,6 +25,11 @@ namespace AudioNote.UI {
       {NoteStrings.SymbolCategoryCurrency, StringExtensions.Selector_Currency },
       {NoteStrings.SymbolCategoryPuzzle, StringExtensions.Selector_Puzzle },
     };
+    public SymbolSelector() {
+      InitializeComponent();
+      Categories = new ObservableCollection<string>(categoriesToSymbols.Keys);
+      CategoryList.ItemsSource = Categories;
+    }
     internal ISymbolSelectorListener GetListener() { return selectionHandler; }
     internal void SetListener(ISymbolSelectorListener value) { selectionHandler = value; }
     public ObservableCollection<string> Categories {

@@ -56,11 +56,11 @@ namespace AudioNote.UI {
       EditingMode = InkCanvasEditingMode.None;
       EditingModeInverted = InkCanvasEditingMode.None;
       // Get access to the UI elements.
-      textBox = (BetterTextBox)FindName("textBox");
-      inkCanvas = (BetterInkCanvas)FindName("inkCanvas");
-      scrollViewer = (BetterScrollViewer)FindName("scrollViewer");
-      notePadViewbox = (Viewbox)FindName("notePadViewbox");
-      notePadGrid = (NotePadGrid)FindName("notePadGrid");
+      textBox = (BetterTextBox)FindName("TextPad");
+      inkCanvas = (BetterInkCanvas)FindName("InkPad");
+      scrollViewer = (BetterScrollViewer)FindName("NotePadScroller");
+      notePadViewbox = (Viewbox)FindName("ZoomViewbox");
+      notePadGrid = (NotePadGrid)FindName("NotePadContainer");
       if(!DesignerProperties.GetIsInDesignMode(this)) {
         paddingToStart = Properties.Settings.Default.Margin + textBox.Margin.Left;
         headerOffset = Properties.Settings.Default.Header + textBox.Margin.Top;

@@ -3,6 +3,10 @@ using System.Windows;
 
 namespace AudioNote.UI {
   public sealed partial class TrimAudioWindow : Window {
+    public TrimAudioWindow() {
+      InitializeComponent();
+    }
+
     public double GetPosition() { return PositionSlider.Value; }
     
     /// <summary>

@@ -5,6 +5,10 @@ namespace AudioNote.UI {
   /// Interaction logic for UpgradeWindow.xaml
   /// </summary>
   public sealed partial class UpgradeWindow : Window {
+    public UpgradeWindow() {
+      InitializeComponent();
+    }
+
     void Close_Click(object sender, RoutedEventArgs e) {
       Close();
     }
