@@ -50,11 +50,11 @@ public sealed class InkGroup
         StringBuilder sb = new StringBuilder("<Canvas>\n");
         for (int i = 0; i < GetStrokes().Count; i++)
         {
-            sb.Append("<Stroke>");
+            sb.Append("<Stroke><name>pen-v1</name><Pen>");
             AppendStrokeHeader(sb, GetStrokes()[i]);
-            sb.Append("\">\n<StylusPoints>");
+            sb.Append("</Pen>\n<name>points-v1</name><StylusPoints>");
             AppendStylusPoints(sb, GetStrokes()[i]);
-            sb.Append("</StylusPoints>\n</Pen></Stroke>\n");
+            sb.Append("</StylusPoints></Stroke>\n");
         }
         sb.Append("</Canvas>\n");
         return sb.ToString();
@@ -83,7 +83,8 @@ public sealed class InkGroup
         sb.Append((int)bounds.Height);
         sb.Append(',');
         sb.Append(stroke.GetPropertyData(WeightGuid));
-        sb.Append(">\n<Pen Width=\"");
+        // Field 5 stays empty, so the width is field 6, as ParseTextGroups reads it.
+        sb.Append(",,");
         sb.Append(stroke.DrawingAttributes.Width);
         sb.Append(',');
         sb.Append(stroke.GetPropertyData(IdGuid));
@@ -328,12 +329,12 @@ public sealed class InkGroup
             return string.Empty;
         }
         StringBuilder str = new StringBuilder(10000);
-        str.Append("<version>3.0</version>");
+        str.Append("<name>canvas-v1</name><Groups>");
         for (int i = 0; i < omDrawings.Count; ++i)
         {
             str.Append(omDrawings[i].ToString());
         }
-        str.Append("");
+        str.Append("</Groups>");
         return str.ToString();
     }
 

@@ -244,7 +244,7 @@ internal sealed class NoteDocument
 
 
     /// <summary>
-    /// Serialize a note for saving to file.
+    /// Serialize a note for saving to file, as the key/value pairs that Load reads.
     /// </summary>
     internal string ToXml()
     {
@@ -252,34 +252,25 @@ internal sealed class NoteDocument
 
         var sb = new StringBuilder(10000);
 
-        sb.Append("<Note><Paper>");
-        sb.Append((int)Paper);
-        sb.Append("</Paper>");
-        sb.AppendFormat("<StartIndex>{0}</StartIndex>", PageNumber);
-        sb.AppendFormat("<Header>{0}</Header>", SecurityElement.Escape(Header));
-        sb.AppendFormat("<Generator>{0}</Generator>", Generator);
+        sb.Append("<Note>");
+        AppendPair(sb, XmlElementName.Paper, (int)Paper);
+        AppendPair(sb, "StartIndex", PageNumber);
+        AppendPair(sb, "Header", Header);
+        AppendPair(sb, "Generator", Generator);
         if (Caption != null)
         {
-            sb.Append("<Memo>");
-            sb.Append(SecurityElement.Escape(Caption));
-            sb.Append("</Memo>");
+            AppendPair(sb, XmlElementName.ExtraScriptLocation, Caption);
         }
-        sb.Append("<Name>");
-        sb.Append(SecurityElement.Escape(Text));
-        sb.Append("</Name><Date>");
+        AppendPair(sb, XmlElementName.Text, Text);
         // Integer division drops sub-second ticks, so the time is saved in whole seconds.
-        sb.Append((dateUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
-        sb.Append("</Date><LastChange>");
-        sb.Append((lastChangeUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
-        sb.Append("</LastChange><Version>");
-        sb.Append(PageHeight);
-        sb.Append("</Version><Time>");
-        sb.Append(Scale);
-        sb.Append("</Time><Title>");
-        sb.Append(SecurityElement.Escape(Title));
-        sb.Append("</Title>");
+        AppendPair(sb, XmlElementName.Date, (dateUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
+        AppendPair(sb, XmlElementName.LastChange, (lastChangeUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
+        AppendPair(sb, XmlElementName.Version, PageHeight);
+        AppendPair(sb, XmlElementName.Time, Scale);
+        AppendPair(sb, XmlElementName.Title, Title);
 
-        sb.Append("<Sample>");
+        AppendKey(sb, XmlElementName.Sample);
+        sb.Append("<Extra>");
         int endCount = CharacterTimes.Count;
         for (int i = 0; i < endCount; i++)
         {
@@ -287,9 +278,10 @@ internal sealed class NoteDocument
             sb.Append(CharacterTimes[i]);
             sb.Append("</S>");
         }
-        sb.Append("</Sample>");
+        sb.Append("</Extra>");
 
-        sb.Append("<Markers>");
+        AppendKey(sb, XmlElementName.Markers);
+        sb.Append("<Extra>");
         endCount = CharacterFlags.Count;
         for (int i = 0; i < endCount; i++)
         {
@@ -297,8 +289,9 @@ internal sealed class NoteDocument
             sb.Append(CharacterFlags[i]);
             sb.Append("</Marker>");
         }
-        sb.Append("</Markers>");
+        sb.Append("</Extra>");
 
+        AppendKey(sb, XmlElementName.PartLocation);
         sb.Append("<PartLocation>");
         foreach (string s in Tags)
         {
@@ -310,13 +303,29 @@ internal sealed class NoteDocument
 
         if (Strokes.Count > 0)
         {
-            sb.Append("<Extra>");
+            AppendKey(sb, XmlElementName.Images);
+            sb.Append("<Images>");
             sb.Append(InkGroup.Serialize(Strokes));
+            sb.Append("</Images>");
         }
 
         sb.Append("</Note>");
 
         return sb.ToString();
+    }
+
+    private static void AppendKey(StringBuilder sb, string key)
+    {
+        sb.AppendFormat("<{0}>{1}</{0}>", XmlElementName.Name, key);
+    }
+
+    /// <summary>
+    /// A plain value is held in an element that Load reads as text.
+    /// </summary>
+    private static void AppendPair(StringBuilder sb, string key, object value)
+    {
+        AppendKey(sb, key);
+        sb.AppendFormat("<Value>{0}</Value>", SecurityElement.Escape(value.ToString()));
     }
 
 
