@@ -127,6 +127,9 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 			// afterwards.
 			if (this._writer != null)
 			{
+				// The partial block that the coder holds back is written before the writer closes.
+				var rest = ((WaveFormatConverter)this._adpcmCoder).Flush();
+				this._writer.Write(rest, 0, rest.Length);
 				this._writer.Close();
 				this._writer.Dispose();
 			}

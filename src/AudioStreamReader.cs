@@ -1,14 +1,18 @@
+using System;
 using System.IO;
 using NAudio.Wave;
 
 /// <summary>
 /// 16-bit PCM view of an IMA4 Core Audio recording, decoded by WaveFileReader2. Length and
-/// Position count PCM bytes; reads and seeks move by whole packets.
+/// Position count PCM bytes. Reads decode whole packets and keep the rest of the last one for the
+/// next read; seeks move by whole packets.
 /// </summary>
 internal sealed class AudioStreamReader : WaveStream
 {
     private readonly WaveFileReader2 reader;
     private readonly WaveFormat format;
+    private byte[] pending = new byte[0];
+    private int pendingOffset, pendingCount;
 
     public AudioStreamReader(string path)
         : this(File.OpenRead(path))
@@ -33,8 +37,8 @@ internal sealed class AudioStreamReader : WaveStream
 
     public override long Position
     {
-        get { return (reader.GetPosition() - reader.DataStart) / reader.Format.Checksum * PacketBytes; }
-        set { reader.SetPosition(reader.DataStart + value / PacketBytes * reader.Format.Checksum); }
+        get { return (reader.GetPosition() - reader.DataStart) / reader.Format.Checksum * PacketBytes - pendingCount; }
+        set { reader.SetPosition(reader.DataStart + value / PacketBytes * reader.Format.Checksum); pendingCount = 0; }
     }
 
     /// <summary>
@@ -47,7 +51,22 @@ internal sealed class AudioStreamReader : WaveStream
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-        return reader.ReadPcm(buffer, offset, count / PacketBytes * PacketBytes);
+        count = (int)Math.Min(count, Length - Position);
+        if (count > pendingCount)
+        {
+            // Decodes the missing packets in one call, after the rest kept from the last read.
+            int packets = (count - pendingCount + PacketBytes - 1) / PacketBytes;
+            byte[] decoded = new byte[pendingCount + packets * PacketBytes];
+            Buffer.BlockCopy(pending, pendingOffset, decoded, 0, pendingCount);
+            pendingCount += reader.ReadPcm(decoded, pendingCount, packets * PacketBytes);
+            pending = decoded;
+            pendingOffset = 0;
+        }
+        count = Math.Min(count, pendingCount);
+        Buffer.BlockCopy(pending, pendingOffset, buffer, offset, count);
+        pendingOffset += count;
+        pendingCount -= count;
+        return count;
     }
 
     protected override void Dispose(bool disposing)

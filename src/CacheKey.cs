@@ -14,8 +14,8 @@ namespace AudioNote
 
 /// <summary>
 /// Names a byte range of a file: Length holds the range's offset and Timestamp its byte count.
-/// The text form is "res:offset:count:name:path", the name escaped and the path last, so that the
-/// path may hold ':' and '\'.
+/// The text form is "res:offset:count:path:name", the path escaped, so that it may hold ':' and '\',
+/// and the name last, so that the key ends with the entry's extension.
 /// </summary>
 internal sealed class CacheKey
 {
@@ -34,12 +34,12 @@ internal sealed class CacheKey
 
     public override string ToString()
     {
-        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2}:{3}:{4}", AudioNote.Usefuls.FileScheme, Length, Timestamp, Uri.EscapeDataString(Name), Path);
+        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2}:{3}:{4}", AudioNote.Usefuls.FileScheme, Length, Timestamp, Uri.EscapeDataString(Path), Name);
     }
 
     internal static CacheKey Parse(string key)
     {
         string[] parts = key.Substring(AudioNote.Usefuls.FileScheme.Length).Split(new char[] { ':' }, 4);
-        return new CacheKey(parts[3], long.Parse(parts[0], CultureInfo.InvariantCulture), long.Parse(parts[1], CultureInfo.InvariantCulture), Uri.UnescapeDataString(parts[2]));
+        return new CacheKey(Uri.UnescapeDataString(parts[2]), long.Parse(parts[0], CultureInfo.InvariantCulture), long.Parse(parts[1], CultureInfo.InvariantCulture), parts[3]);
     }
 }

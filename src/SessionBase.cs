@@ -530,6 +530,12 @@ internal abstract class SessionBase
                             byte[] output = toTarget.ReadSamples(converted, 0, converted.Length);
                             writer.Write(output, 0, output.Length);
                         }
+                        // The blocks both converters hold back end the clip, padded with silence.
+                        byte[] rest = toIntermediate.Flush();
+                        rest = toTarget.ReadSamples(rest, 0, rest.Length);
+                        writer.Write(rest, 0, rest.Length);
+                        rest = toTarget.Flush();
+                        writer.Write(rest, 0, rest.Length);
                         // The full clip length is added even when reading stopped early, so later
                         // clips write nothing once the limit is hit.
                         elapsed += reader.TotalTime.TotalSeconds;

@@ -5,7 +5,8 @@ using NAudio.Wave.Compression;
 
 /// <summary>
 /// Converts buffers from one wave format to another through an ACM stream. A partial block left
-/// over by one call is kept and converted with the next, so no audio is lost.
+/// over by one call is kept and converted with the next, and Flush converts the last one, so no
+/// audio is lost.
 /// </summary>
 internal sealed class WaveFormatConverter : IAudioSource
 {
@@ -37,6 +38,17 @@ internal sealed class WaveFormatConverter : IAudioSource
             }
             return output.ToArray();
         }
+    }
+
+    /// <summary>
+    /// Converts the partial block held back, padded with silence to one whole block.
+    /// </summary>
+    internal byte[] Flush()
+    {
+        if (pending == 0)
+            return new byte[0];
+        int block = stream.DestToSource(target.BlockAlign);
+        return ReadSamples(new byte[block - pending % block], 0, block - pending % block);
     }
 
     public byte[] WriteSamples(byte[] buffer, int offset, int count)

@@ -35,6 +35,8 @@ public class ArchiveSegmentTests
         }
 
         Assert.StartsWith(AudioNote.Usefuls.FileScheme, key);
+        // The program reads a recording's kind from the end of its key.
+        Assert.EndsWith(":0.caf", key);
         using (SegmentStream segment = SegmentStream.OpenSegment(key))
         {
             Assert.Equal(recording.Length, segment.Length);
