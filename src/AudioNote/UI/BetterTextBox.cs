@@ -44,9 +44,11 @@ namespace AudioNote.UI {
             searchLength = len;
             if (searchLength > 0) {
                 // A zero or negative length only clears the stored result and repaints, without
-                // moving the caret.
-                ScrollToLine(GetLineIndexFromCharacterIndex(searchPos));
-                CaretIndex = searchPos;
+                // moving the caret. A match is selected, which leaves CaretIndex at its start,
+                // shown while the search box has focus, and scrolled into the note's view.
+                IsInactiveSelectionHighlightEnabled = true;
+                Select(searchPos, searchLength);
+                BringIntoView(GetRectFromCharacterIndex(searchPos));
             }
             InvalidateVisual();
         }
