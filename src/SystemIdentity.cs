@@ -43,8 +43,8 @@ public static class SystemIdentity
 	}
 
 	/// <summary>
-	/// Reads the volume serial number of the logical disk whose DeviceID is the value of windir,
-	/// falling back to a fixed path when the variable is unset.
+	/// Reads the volume serial number of the logical disk whose DeviceID is the drive of windir,
+	/// such as "C:", falling back to a fixed path when the variable is unset.
 	/// </summary>
 	public static string GetMachineSerial()
 	{
@@ -54,7 +54,7 @@ public static class SystemIdentity
 		{
 			env = "C:\\Windows";
 		}
-		using (ManagementObject mgmt = new ManagementObject(@"Win32_LogicalDisk.DeviceID=""" + env + @""""))
+		using (ManagementObject mgmt = new ManagementObject(@"Win32_LogicalDisk.DeviceID=""" + System.IO.Path.GetPathRoot(env).TrimEnd('\\') + @""""))
 		{
 			mgmt.Get();
 			serial = mgmt["VolumeSerialNumber"].ToString();

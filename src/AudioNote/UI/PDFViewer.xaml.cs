@@ -67,12 +67,13 @@ namespace AudioNote.UI
 				output = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
 			}
-			var regex = @"Page size:\s+(\d+\.?\d?)\s+x\s+(\d+\.?\d?)\s+pts";
+			var regex = @"Page\s+(\d+)\s+size:\s+(\d+\.?\d*)\s+x\s+(\d+\.?\d*)\s+pts";
 			var match = Regex.Match(output, regex);
 			if (!match.Success) throw new Exception(Strings.PDFViewerUnexpectedGhostScriptOutput);
 
-			var width = double.Parse(match.Groups[1].Value);
-			var height = double.Parse(match.Groups[2].Value);
+			var pageCount = int.Parse(match.Groups[1].Value);
+			var width = double.Parse(match.Groups[2].Value);
+			var height = double.Parse(match.Groups[3].Value);
 			using (var process = new Process())
 			{
 				process.StartInfo.RedirectStandardOutput = true;
