@@ -44,8 +44,9 @@ namespace AudioNote.UI {
             searchLength = len;
             if (searchLength > 0) {
                 // A zero or negative length only clears the stored result and repaints, without
-                // moving the caret. A match is selected, which leaves CaretIndex at its start,
-                // shown while the search box has focus, and scrolled into the note's view.
+                // moving the caret. A match is selected (CaretIndex is then its start), the
+                // selection stays visible while the search box has focus, and the match is
+                // brought into NotePadScroller's view.
                 IsInactiveSelectionHighlightEnabled = true;
                 Select(searchPos, searchLength);
                 BringIntoView(GetRectFromCharacterIndex(searchPos));
