@@ -21,21 +21,20 @@ internal sealed class AudioNormalizer
 
 	public void NormalizeBuffer(byte[] buf, int offset, int count, WaveFormat format)
 	{
-		// Only the positive peak is measured, so mostly negative buffers can receive too much
-		// gain.
-		short maxSample = -32768;
+		// The peak is the largest magnitude, so a large negative swing counts as much as a
+		// positive one.
+		int maxSample = 0;
 
 		short sample = 0;
 
 		for (int i = offset; i < count + offset; i += 2)
 		{
 			sample    = (short)((buf[i + 1] << 8) | buf[i + 0]);
-			maxSample = Math.Max(sample, maxSample);
+			maxSample = Math.Max(Math.Abs((int)sample), maxSample);
 		}
 
 		// Gain is clamped to 1..8, aiming the peak at 13106.8, which is 40% of full scale. A peak
-		// of 3276 gives about 4. A zero or negative peak gives a negative or infinite ratio, which
-		// clamps to gain 1.
+		// of 3276 gives about 4. A zero peak gives an infinite ratio, which clamps to gain 8.
 		float newGain = Math.Max(1, Math.Min(13106.8f / maxSample, 8));
 
 		if (newGain > 1)
@@ -53,9 +52,9 @@ internal sealed class AudioNormalizer
 				{
 					currentGain = 1;
 				}
-				// The product is cast straight to short without saturation, so out-of-range values
-				// wrap around.
-				sample      = (short)(sample * (newGain * currentGain + this.gain * (1d - currentGain)));
+				// The product saturates at the 16-bit limits, so a gain ramping down from a higher
+				// previous gain cannot wrap loud samples around.
+				sample      = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, sample * (newGain * currentGain + this.gain * (1d - currentGain))));
 				buf[i + 1]  = (byte)(sample >> 8);
 				buf[i + 0]  = (byte)(sample & 0xFF);
 			}

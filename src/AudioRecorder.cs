@@ -52,11 +52,12 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 		var start = DateTime.Now.Ticks;
 
 		// Busy-waits until the first buffer arrives; if none arrives within about five seconds the
-		// recording is treated as lost.
+		// recording is treated as lost, and the device and the file are released first.
 		while (elapsedSeconds == 0)
 		{
 			if (TimeSpan.FromTicks(DateTime.Now.Ticks - start).Seconds > 5)
 			{
+				StopRecording();
 				throw new Exception(AudioNote.Resources.Strings.RECORDING_LOST);
 			}
 		}
@@ -76,11 +77,11 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 			var max = 0f;
 			for (var i = 0; i < e.BytesRecorded; i += 2)
 			{
-				// Samples are little-endian 16-bit; the peak is scaled to the range -1..1 and
-				// exposed through Gain.
+				// Samples are little-endian 16-bit; the peak magnitude is scaled to the range 0..1
+				// and exposed through Gain.
 				var sample = (short) ((e.Buffer[i + 1] << 8) | e.Buffer[i + 0]);
 				var sample32 = sample / 32768f;
-				max = Math.Max(sample32, max);
+				max = Math.Max(Math.Abs(sample32), max);
 			}
 			Gain = max;
 

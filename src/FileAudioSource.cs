@@ -14,6 +14,9 @@ public sealed class FileAudioSource : WaveOutPlayer
     /// </summary>
     public override void SetSource(string fileNameIn)
     {
+        // A source set before is closed first, with the file or segment it reads.
+        if (waveStream != null)
+            waveStream.Close();
         if (fileNameIn.StartsWith(StringTable.mq(1060277739)))
         {
             audioStream = SegmentStream.OpenSegment(fileNameIn);

@@ -1,3 +1,5 @@
+using System;
+
 /// <summary>
 /// Decodes 4-bit ADPCM records; the step index and predictor persist between calls, so the blocks
 /// must be fed in order.
@@ -41,13 +43,13 @@ internal sealed class ImaAdpcmDecoder
 	{
 		if (count == -1)
 			count = buf.Length;
-		int c = Bounds[_ms];
+		// A step index left outside 0..88 by the last call is clamped before this lookup too.
+		int c = Bounds[Math.Min(Math.Max(_ms, 0), 88)];
 		int cur = 0;
 		// Bytes left after the last whole record are ignored.
 		int n = count / rec_size;
-		// Sized for 64 samples per record; that fits only a 34-byte record, because each record
-		// yields (rec_size - 2) * 2 samples.
-		short[] output = new short[n * 64];
+		// Each record yields (rec_size - 2) * 2 samples, 64 for a 34-byte record.
+		short[] output = new short[n * (rec_size - 2) * 2];
 		int q = 0;
 		int snd;
 

@@ -77,20 +77,23 @@ public abstract class MediaPlayerBase : IPlaybackListener
 	}
 
 	/// <summary>
-	/// Forwards to the listener only while it is still alive.
+	/// Forwards to the listener only while it is still alive: the target is read once and then
+	/// checked.
 	/// </summary>
 	public virtual void PlaybackStopped(bool dontDelete)
 	{
-		if (this._playbackStoped != null && this._playbackStoped.IsAlive)
+		IPlaybackListener listener = this._playbackStoped != null ? (IPlaybackListener)this._playbackStoped.Target : null;
+		if (listener != null)
 		{
-			((IPlaybackListener)this._playbackStoped.Target).PlaybackStopped(dontDelete);
+			listener.PlaybackStopped(dontDelete);
 		}
 	}
 	public virtual void PlaybackError(object ev)
 	{
-		if (this._playbackStoped != null && this._playbackStoped.IsAlive)
+		IPlaybackListener listener = this._playbackStoped != null ? (IPlaybackListener)this._playbackStoped.Target : null;
+		if (listener != null)
 		{
-			((IPlaybackListener) this._playbackStoped.Target).PlaybackError(ev);
+			listener.PlaybackError(ev);
 		}
 	}
 

@@ -91,6 +91,8 @@ public sealed class Playlist : MediaPlayerBase
 
     public override void Play2()
     {
+        if (currentPlayer < 0)
+            return;
         // At the end, or within one second of the last track's end, play starts over from zero.
         if (reachedEnd || (currentPlayer == players.Count - 1 && players[currentPlayer].GetTotalTime() - players[currentPlayer].GetTime() < 1))
         {
@@ -102,6 +104,8 @@ public sealed class Playlist : MediaPlayerBase
 
     public override void Pause2()
     {
+        if (currentPlayer < 0)
+            return;
         players[currentPlayer].Pause2();
     }
 
@@ -116,8 +120,8 @@ public sealed class Playlist : MediaPlayerBase
 
         log.Start("Evaluating Duration");
         double length = GetTotalTime();
-        // Does nothing while any track's duration is unknown.
-        if (length < 0)
+        // Does nothing while any track's duration is unknown, or with no tracks.
+        if (length < 0 || currentPlayer < 0)
             return;
 
         if (inputTime > length)

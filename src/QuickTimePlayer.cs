@@ -15,6 +15,8 @@ public class QuickTimePlayer : MediaPlayerBase
 
 	protected AxQTControl quickTimeControl;
 
+	private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+
 	public QuickTimePlayer(Control parent)
 	{
 		var owner = parent;
@@ -58,7 +60,8 @@ public class QuickTimePlayer : MediaPlayerBase
 	{
 		if (this.quickTimeControl != null && this.quickTimeControl.IsDisposed == false)
 		{
-			this.quickTimeControl.Dispose();
+			// The control is disposed on the thread that created it, not on the finalizer thread.
+			this.dispatcher.BeginInvoke((Action)this.quickTimeControl.Dispose);
 		}
 	}
 

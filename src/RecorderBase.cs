@@ -25,9 +25,10 @@ public abstract class RecorderBase : IRecordingFailureListener
     }
 
     public virtual void RecordingFailed(EventArgs e) {
-        // The target can still be collected between the IsAlive check and the cast.
-        if (weakListener != null && weakListener.IsAlive) {
-            ((IRecordingFailureListener)weakListener.Target).RecordingFailed(e);
+        // The target is read once and then checked, so a collected listener is skipped.
+        IRecordingFailureListener listener = weakListener != null ? (IRecordingFailureListener)weakListener.Target : null;
+        if (listener != null) {
+            listener.RecordingFailed(e);
         }
     }
 }

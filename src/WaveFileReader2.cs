@@ -66,18 +66,19 @@ sealed class WaveFileReader2
     }
 
     /// <summary>
-    /// Fills count bytes of 16-bit samples into outdata at offset. It returns the number of bytes
-    /// written, or 0 at end of stream.
+    /// Fills at most count bytes of 16-bit samples into outdata at offset. It returns the number
+    /// of bytes written, or 0 at the end of the data.
     /// </summary>
     public int ReadPcm(byte[] outdata, int offset, int count)
     {
         var samplecount = count / 2;
-        // Scales the compressed input size by the block ratio, e.g. count 4096 gives 2048 samples;
-        // with Checksum 256 and Entries 505 this reads 2048*256/505 = 1038 bytes.
-        var bytestoread = (int)(samplecount * (long)Format.Checksum / Format.Entries);
+        // Reads the whole blocks whose samples fit, e.g. count 4096 gives 2048 samples; with
+        // Checksum 256 and Entries 505 this reads 2048/505 = 4 blocks of 256 bytes. Reads stop at
+        // the end of the data chunk.
+        var bytestoread = (int)(samplecount / Format.Entries * Format.Checksum);
         var inputFormat = new WaveFormat((int)Format.Weight, (int)Format.Flags, (int)Format.Reserved);
         var indata = new byte[bytestoread];
-        long toread = bytestoread;
+        long toread = Math.Min(bytestoread, DataStart + DataLength - s.Position);
         var decoder = new ImaAdpcmDecoder();
 
         int read = s.Read(indata, 0, (int)Math.Min(toread, indata.Length));

@@ -39,4 +39,24 @@ public class AudioNormalizerTests
         normalizer.Normalize(full, format);
         Assert.All(Samples(full), s => Assert.Equal(32767, s));
     }
+
+    [Fact]
+    public void KeepsScaledSamplesWithinSixteenBits()
+    {
+        WaveFormat format = new WaveFormat(16000, 16, 1);
+
+        // A louder buffer after a quiet one starts at the quiet one's gain of 8 and saturates.
+        AudioNormalizer afterQuiet = new AudioNormalizer();
+        afterQuiet.Normalize(Constant(1000, 4000), format);
+        byte[] louder = Constant(6000, 1000);
+        afterQuiet.Normalize(louder, format);
+        Assert.Equal(32767, Samples(louder)[0]);
+        Assert.All(Samples(louder), s => Assert.True(s >= 6000));
+
+        // A large negative swing is a peak too, so this buffer needs no gain.
+        short[] swings = { 1000, -20000, 1000, -20000 };
+        byte[] mixed = swings.SelectMany(s => Constant(s, 1)).ToArray();
+        new AudioNormalizer().Normalize(mixed, format);
+        Assert.Equal(swings, Samples(mixed));
+    }
 }

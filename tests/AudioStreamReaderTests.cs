@@ -35,6 +35,22 @@ public class AudioStreamReaderTests
     }
 
     [Fact]
+    public void ReadsWholePacketsOfTheDataChunkOnly()
+    {
+        byte[] file = Recordings.Caff("caff", "ima4", Recordings.Packet(0x07), Recordings.Packet(0x07)).Concat(new byte[46]).ToArray();
+        WaveFileReader2 reader = new WaveFileReader2(new MemoryStream(file));
+        byte[] first = new byte[200], second = new byte[200], rest = new byte[4096];
+
+        // 200 bytes hold one packet's 128, so one whole packet is read and the next starts in place.
+        Assert.Equal(128, reader.ReadPcm(first, 0, 200));
+        Assert.Equal(128, reader.ReadPcm(second, 0, 200));
+        Assert.Equal(first, second);
+        // The other chunk after the data is not decoded.
+        Assert.Equal(0, reader.ReadPcm(rest, 0, 4096));
+        reader.Close();
+    }
+
+    [Fact]
     public void RefusesOtherFilesAndFormats()
     {
         Exception notCaff = Assert.Throws<Exception>(() => new AudioStreamReader(new MemoryStream(Recordings.Caff("RIFF", "ima4"))));
