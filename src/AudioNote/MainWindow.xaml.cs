@@ -1490,7 +1490,7 @@ namespace AudioNote
 				{
 					Stroke s = ComputeHitStroke(pt);
 					if (s != null)
-						wantValue = (double)(s.GetPropertyData(InkGroup.WeightGuid) ?? -1.0);
+						wantValue = s.ContainsPropertyData(InkGroup.WeightGuid) ? (double)s.GetPropertyData(InkGroup.WeightGuid) : -1.0;
 				}
 
 				// Touching a timed word or stroke seeks there at once. Holding the button for 1 s
@@ -1567,7 +1567,7 @@ namespace AudioNote
 
 				Stroke s = ComputeHitStroke(pt);
 				if (s != null)
-					retValue = (double)(s.GetPropertyData(InkGroup.WeightGuid) ?? -1.0);
+					retValue = s.ContainsPropertyData(InkGroup.WeightGuid) ? (double)s.GetPropertyData(InkGroup.WeightGuid) : -1.0;
 				else
 					return -2;
 			}
@@ -1833,7 +1833,8 @@ namespace AudioNote
 			worker.DoWork += new DoWorkEventHandler((sender, eventArgs) =>
 			{
 				SessionBase.LoadNoteFolder(folderPath);
-				playlist.LoadPathList(SessionBase.AudioFiles);
+				// The playlist must be loaded on the UI thread; an exception there reaches e.Error.
+				Dispatcher.Invoke(new Action(() => playlist.LoadPathList(SessionBase.AudioFiles)));
 
 				while (!playlist.IsReady() && !playlist.HasError())
 					Thread.Sleep(100);
@@ -2775,8 +2776,9 @@ namespace AudioNote
 
 		/// <summary>
 		/// Keeps CharacterTimes and CharacterFlags parallel to the text after an edit. New
-		/// characters take the time of the character before them on the same line, else the one
-		/// after, else the current time.
+		/// characters before a line end, the text's end or an untimed character take the current
+		/// time, so typing stamps each character with the moment it was typed; otherwise they take
+		/// the time of the character before them on the same line, else the one after.
 		/// </summary>
 		private void TextboxModified(int nInlineLength, int nInsertIndex, int nDeletionLength)
 		{

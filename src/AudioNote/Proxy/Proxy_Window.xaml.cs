@@ -23,13 +23,16 @@ namespace AudioNote.Proxy
         
         /// <summary>
         /// Resolves the system proxy for one sample https address and rebuilds it with the given
-        /// credentials, so every later WebRequest that uses the default proxy sends them.
+        /// credentials, so every later WebRequest that uses the default proxy sends them. With no
+        /// system proxy the default proxy is left as it is.
         /// </summary>
         public static void ApplyProxy(string user, string pass) {
             NetworkCredential myCreds = new NetworkCredential(user, pass);
-            // GetProxy returns the address itself when no proxy applies, so with no system proxy
-            // the host and port here are those of the sample address.
-            Uri uri = WebRequest.DefaultWebProxy.GetProxy(new Uri("https://www.google.com"));
+            // GetProxy returns the address itself when no proxy applies.
+            Uri sample = new Uri("https://www.google.com");
+            Uri uri = WebRequest.DefaultWebProxy.GetProxy(sample);
+            if (uri == sample)
+                return;
             WebProxyAdapter myProxy = new WebProxyAdapter(uri.Host, uri.Port);
             myProxy.SetBypassOnLocal(System.Net.WebProxy.GetDefaultProxy().BypassProxyOnLocal);
             myProxy.SetCredentials(myCreds);

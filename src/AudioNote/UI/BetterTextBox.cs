@@ -32,6 +32,9 @@ namespace AudioNote.UI {
         public BetterTextBox() {
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
         public void SetHighlights(List<int> highlights) {
             this.highlights = highlights;
             if(this.highlights != null) {
@@ -184,9 +187,9 @@ namespace AudioNote.UI {
                 return;
             }
             int line = GetLineIndexFromCharacterIndex(offset);
-            // The range is inclusive of its last character, so with length 0 endline is the line
+            // The range is inclusive of its last character; with length 0 endline is the line
             // before offset and nothing is regenerated.
-            int endline = GetLineIndexFromCharacterIndex(offset + length - 1);
+            int endline = length > 0 ? GetLineIndexFromCharacterIndex(offset + length - 1) : line - 1;
             for (int i = endline; i >= line; i--) {
                 grid[i].Thumbnail = GenerateHighlightImage(grid[i].Index, (i == grid.Count - 1 ? Text.Length : grid[i + 1].Index) - grid[i].Index);
             }
@@ -275,7 +278,10 @@ namespace AudioNote.UI {
                         using (MemoryStream ms = new MemoryStream())
                         {
                             u.Start("fadons mid");
-                            BitmapSource a = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(m_bm.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                            // The BitmapSource copies the GDI bitmap, which is then deleted.
+                            IntPtr hbitmap = m_bm.GetHbitmap();
+                            BitmapSource a = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hbitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                            DeleteObject(hbitmap);
                             image = new System.Windows.Controls.Image();
                             ((System.Windows.Controls.Image)image).Source = a;
                             ((System.Windows.Controls.Image)image).Height = m_bm.Height;
@@ -317,6 +323,8 @@ namespace AudioNote.UI {
             if(vw != null) {
                 offset = vw.VerticalOffset;
             }
+            // Raises GotFocus; the scroll offset from before is then restored.
+            base.OnGotFocus(e);
             if (vw != null) {
                 vw.ScrollToVerticalOffset(offset);
             }

@@ -19,7 +19,7 @@ namespace AudioNote.UI
 			InitializeComponent();
 		}
 
-		public void Close() { Container.Children.Clear(); MinHeight = 0; }
+		public void Close() { Container.Children.Clear(); Container.MinHeight = 0; Container.MaxHeight = double.PositiveInfinity; }
 		public int PageCount() { return Container.Children.Count; }
 		/// <summary>
 		/// Page image height scaled to the current control width. For example, a 612×792 image at
@@ -72,8 +72,8 @@ namespace AudioNote.UI
 			if (!match.Success) throw new Exception(Strings.PDFViewerUnexpectedGhostScriptOutput);
 
 			var pageCount = int.Parse(match.Groups[1].Value);
-			var width = double.Parse(match.Groups[2].Value);
-			var height = double.Parse(match.Groups[3].Value);
+			var width = double.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+			var height = double.Parse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
 			using (var process = new Process())
 			{
 				process.StartInfo.RedirectStandardOutput = true;

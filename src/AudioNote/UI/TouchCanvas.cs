@@ -107,7 +107,7 @@ namespace AudioNote.UI {
       foreach(Stroke stroke in inkCanvas.Strokes) {
         // Strokes without a time value get -1, which keeps them out of the window for positions of
         // 2 or more.
-        double yTop = (double)(stroke.GetPropertyData(InkGroup.WeightGuid) ?? -1.0);
+        double yTop = stroke.ContainsPropertyData(InkGroup.WeightGuid) ? (double)stroke.GetPropertyData(InkGroup.WeightGuid) : -1.0;
         if(simulatedDumpY <= yTop - 0.25 || simulatedDumpY >= yTop + 3) continue;
 
         // The stroke is copied and recoloured, so the strokes in inkCanvas keep their colour.
@@ -201,10 +201,10 @@ namespace AudioNote.UI {
         }
       }
 
-      // A word whose characters all lack glyphs was drawn through the fallback; double.MaxValue
-      // leaves the minimum unchanged.
+      // A word whose characters all lack glyphs was drawn through the fallback, which gave its
+      // top Y.
       if(glyphs.Count == 0)
-        return double.MaxValue;
+        return yOffsetCauseFirstFailed;
       GlyphRun renderer = new GlyphRun(
           _typeface,
           0,
