@@ -59,7 +59,7 @@ internal static class EmbeddedAssemblyResolver
             // Each ':'-separated entry is "resource|name|name…": the first part names what to
             // load, and every later part is a key that maps to it.
             const string ResourceNames =
-                "AudioNote.AudioNote.lib.x86.PresentIt.dll|AudioNote.AudioNote.lib.x86.NAudio.dll";
+                "AudioNote.AudioNote.lib.x86.PresentIt.dll|AudioNote.AudioNote.lib.x86.PresentIt.dll:AudioNote.AudioNote.lib.x86.NAudio.dll|AudioNote.AudioNote.lib.x86.NAudio.dll";
             string[] names = ResourceNames.Split(':');
             int len = names.Length;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using System.Windows;
@@ -82,20 +83,21 @@ public sealed class InkGroup
         sb.Append(',');
         sb.Append((int)bounds.Height);
         sb.Append(',');
-        sb.Append(stroke.GetPropertyData(WeightGuid));
+        // A stroke without a time is written with -1, as the parsers mark a missing one.
+        sb.Append(Convert.ToString(stroke.ContainsPropertyData(WeightGuid) ? stroke.GetPropertyData(WeightGuid) : -1.0, CultureInfo.InvariantCulture));
         // Field 5 stays empty, so the width is field 6, as ParseTextGroups reads it.
         sb.Append(",,");
-        sb.Append(stroke.DrawingAttributes.Width);
+        sb.Append(stroke.DrawingAttributes.Width.ToString(CultureInfo.InvariantCulture));
         sb.Append(',');
         sb.Append(stroke.GetPropertyData(IdGuid));
         sb.Append(',');
-        sb.Append(stroke.DrawingAttributes.Color.ScR);
+        sb.Append(stroke.DrawingAttributes.Color.ScR.ToString(CultureInfo.InvariantCulture));
         sb.Append(',');
-        sb.Append(stroke.DrawingAttributes.Color.ScG);
+        sb.Append(stroke.DrawingAttributes.Color.ScG.ToString(CultureInfo.InvariantCulture));
         sb.Append(',');
-        sb.Append(stroke.DrawingAttributes.Color.ScB);
+        sb.Append(stroke.DrawingAttributes.Color.ScB.ToString(CultureInfo.InvariantCulture));
         sb.Append(',');
-        sb.Append(stroke.DrawingAttributes.Color.ScA);
+        sb.Append(stroke.DrawingAttributes.Color.ScA.ToString(CultureInfo.InvariantCulture));
         sb.Append(',');
     }
 
@@ -103,10 +105,11 @@ public sealed class InkGroup
     {
         for (int j = 0; j < stroke.StylusPoints.Count; j++)
         {
-            // Every value, the last one included, is followed by a comma.
-            sb.Append(stroke.StylusPoints[j].X);
+            // Every value, the last one included, is followed by a comma. Numbers are written in
+            // the invariant culture, so a decimal comma cannot split them.
+            sb.Append(stroke.StylusPoints[j].X.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(stroke.StylusPoints[j].Y);
+            sb.Append(stroke.StylusPoints[j].Y.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
         }
     }
@@ -177,18 +180,18 @@ public sealed class InkGroup
                                 // weight, 6 the pen width, 7 the stroke id, and 8-11 are R, G, B,
                                 // A as scRGB floats.
                                 int index = 4;
-                                penWidth = double.Parse(parts[index++]);
+                                penWidth = double.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 ++index;
-                                drawingAttributes.Width = double.Parse(parts[index++]);
+                                drawingAttributes.Width = double.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 drawingAttributes.Height = drawingAttributes.Width;
                                 strokeIndex = int.Parse(parts[index++]);
 
                                 MaxStrokeId = Math.Max(MaxStrokeId, (int)strokeIndex);
 
-                                float r = float.Parse(parts[index++]);
-                                float g = float.Parse(parts[index++]);
-                                float b = float.Parse(parts[index++]);
-                                float a = float.Parse(parts[index++]);
+                                float r = float.Parse(parts[index++], CultureInfo.InvariantCulture);
+                                float g = float.Parse(parts[index++], CultureInfo.InvariantCulture);
+                                float b = float.Parse(parts[index++], CultureInfo.InvariantCulture);
+                                float a = float.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 // FromScRgb takes alpha first, although the fields are stored as
                                 // R, G, B, A.
                                 drawingAttributes.Color = Color.FromScRgb(a, r, g, b);
@@ -200,7 +203,7 @@ public sealed class InkGroup
                                 // empty entry after a final comma, is skipped.
                                 for (int index = 0; index + 1 < parts.Length; index += 2)
                                 {
-                                    points.Add(new StylusPoint(double.Parse(parts[index]), double.Parse(parts[index + 1])));
+                                    points.Add(new StylusPoint(double.Parse(parts[index], CultureInfo.InvariantCulture), double.Parse(parts[index + 1], CultureInfo.InvariantCulture)));
                                 }
                             }
                             curName = null;

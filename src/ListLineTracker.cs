@@ -185,14 +185,15 @@ sealed class ListLineTracker
             }
         }
 
+        // A list starts at the first marker of its kind, which PopulateFormat reads back.
         if (bullet == null)
         {
             if (type == HighlightKind.NONE)
-                bullet = "none";
+                bullet = "\u2022\t";
             if (type == HighlightKind.NUMBER)
-                bullet = "num";
+                bullet = "1.\t";
             if (type == HighlightKind.LETTER)
-                bullet = "letter";
+                bullet = "A.\t";
         }
 
         listFormat[line] = new PlaylistEntry(true, type, indent, bullet);
@@ -225,7 +226,7 @@ sealed class ListLineTracker
             }
             else if (c == '\u2022')
             {
-                listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.NONE, indentAmount, "none");
+                listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.NONE, indentAmount, "\u2022\t");
             }
             else if (Char.IsNumber(c))
             {
@@ -233,13 +234,13 @@ sealed class ListLineTracker
                 for (; digitsEnd < textBox.Text.Length && char.IsNumber(textBox.Text[digitsEnd]); ++digitsEnd) ;
                 
                 // Could be a bullet
-                if (digitsEnd >= textBox.Text.Length - 1 || textBox.Text[digitsEnd] != '.' || textBox.Text[digitsEnd + 1] != ' ')
+                if (digitsEnd >= textBox.Text.Length - 1 || textBox.Text[digitsEnd] != '.' || textBox.Text[digitsEnd + 1] != '\t')
                     return;
 
                 listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.NUMBER, indentAmount, textBox.Text.Substring(q, digitsEnd - q + 2));
             }
             else if (Char.IsLetter(c) && q < textBox.Text.Length - 2 && textBox.Text[q + 1] == '.' &&
-                textBox.Text[q + 2] == ' ')
+                textBox.Text[q + 2] == '\t')
             {
                 // Could be a bullet?
                 listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.LETTER, indentAmount, textBox.Text.Substring(q, 3));

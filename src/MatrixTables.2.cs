@@ -36,9 +36,9 @@ static partial class MatrixTables {
 			// under 50 give a negative y.
 			double y = (positions[i] - referenceX) / pixelsTime;
 			
-			// The cast truncates toward zero, so y must lie in [0, length) or the map index is out
-			// of range.
-			adjustedTimes[i] = postionsMap[(int)y] + (y % 1);
+			// The cast truncates toward zero; rows above the first or past the last map to the
+			// first or last row.
+			adjustedTimes[i] = postionsMap[Math.Max(0, Math.Min((int)y, length - 1))] + (y % 1);
 		}
 		
 		return adjustedTimes;

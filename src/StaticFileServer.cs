@@ -113,7 +113,7 @@ public sealed class StaticFileServer
 		cl_perf.Start("requestHandling");
 		HttpListenerContext context = (HttpListenerContext)obj;
 
-		string localPath = context.Request.Url.PathAndQuery;
+		string localPath = context.Request.Url.AbsolutePath;
 		HttpListenerResponse response = context.Response;
 
 		Trace.WriteLine(context.Request.ToString());
@@ -128,14 +128,15 @@ public sealed class StaticFileServer
 			Trace.WriteLine(string.Format("Header {0}: {1}", h, headers[h]));
 		}
 
-		// The ETag is the root GUID followed by the path and query, for example
-		// "<guid>/index.html?v=1".
+		// The ETag is the root GUID followed by the path, for example "<guid>/index.html"; a query
+		// such as "?v=1" takes no part in it or in finding the file.
 		response.Headers.Add(HttpResponseHeader.ETag, st_hash + localPath);
 		cl_perf.Start("loading");
 
 		try
 		{
-			if (context.Request.Headers["Range"] != null) { throw new FileNotFoundException(); }
+			// Only an archive entry answers a range request; a folder file is refused as not found.
+			if (context.Request.Headers["Range"] != null && (File.GetAttributes(st_path) & FileAttributes.Directory) == FileAttributes.Directory) { throw new FileNotFoundException(); }
 
 			// caching
 			if (context.Request.Headers["If-None-Match"] == response.Headers[HttpResponseHeader.ETag] && !localPath.EndsWith("softvideo.html", StringComparison.CurrentCultureIgnoreCase))
@@ -247,7 +248,7 @@ public sealed class StaticFileServer
 						long min = long.Parse(tbSplit[1]);
 						long max = tbSplit[2].Length > 0 ? long.Parse(tbSplit[2]) : tarReader.FileInfo.SizeInBytes - 1;
 						context.Response.StatusCode = 206;
-						context.Response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", min, max, (max - min + 1)));
+						context.Response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", min, max, tarReader.FileInfo.SizeInBytes));
 						// Both ends are inclusive, so 100-199 gives 100 bytes.
 						context.Response.ContentLength64 = max - min + 1;
 						tarReader.Read(context.Response.OutputStream, min, (max - min + 1));

@@ -99,11 +99,12 @@ internal sealed class TarStorage : SessionBase
         for (int i = 0; i < CurrentNote.Tags.Count; i++)
         {
             string tag = CurrentNote.Tags[i];
-            // The substring keeps the slash, so a tag "a/b.wav" looks up the entry "/b.wav".
+            // Only the name after the last slash is kept, so a tag "a/b.wav" looks up the entry
+            // "b.wav".
             int slash = tag.LastIndexOf('/');
             if (slash >= 0)
             {
-                tag = tag.Substring(slash);
+                tag = tag.Substring(slash + 1);
             }
             // A tag with no matching entry makes the indexer throw.
             AudioFiles.Add(entries[tag]);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using tar_cs;
 using Xunit;
@@ -57,6 +58,8 @@ public class StaticFileServerTests : IDisposable
 
         using (HttpWebResponse again = Get("/page.html", etag))
             Assert.Equal(HttpStatusCode.NotModified, again.StatusCode);
+        // A query, such as a cache-busting one, is no part of the file's name.
+        Assert.Equal("<p>note</p>", Body(Get("/page.html?v=2")));
     }
 
     [Fact]
@@ -77,7 +80,7 @@ public class StaticFileServerTests : IDisposable
         using (FileStream stream = File.Create(archive))
         using (TarWriter writer = new TarWriter(stream))
         {
-            writer.Write(new MemoryStream(new byte[600]), 600, "0.caf");
+            writer.Write(new MemoryStream(Enumerable.Range(0, 600).Select(i => (byte)i).ToArray()), 600, "0.caf");
             writer.Write(new MemoryStream(new byte[] { (byte)'b', (byte)'{', (byte)'}' }), 3, "style.css");
         }
         server.SetRootPath(archive);
@@ -88,5 +91,17 @@ public class StaticFileServerTests : IDisposable
         Assert.Equal("b{}", Body(response));
         using (HttpWebResponse missing = Get("/other.css"))
             Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+
+        // A player seeking in a recording asks for a range of it.
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://localhost:" + server.Port + "/0.caf");
+        request.Proxy = null;
+        request.AddRange(300, 303);
+        using (HttpWebResponse range = (HttpWebResponse)request.GetResponse())
+        using (MemoryStream body = new MemoryStream())
+        {
+            Assert.Equal(HttpStatusCode.PartialContent, range.StatusCode);
+            range.GetResponseStream().CopyTo(body);
+            Assert.Equal(new byte[] { 44, 45, 46, 47 }, body.ToArray());
+        }
     }
 }
