@@ -2107,9 +2107,9 @@ namespace AudioNote
 			{
 				PrintPreviewWindow window = new PrintPreviewWindow();
 				window.Owner = this;
-				window.aom(document.GetFixedDocumentSequence());
+				window.ShowDocument(document.GetFixedDocumentSequence());
 
-				ContentControl toolbar = window.aoj.Template.FindName(StringTable.mq(1060282198), window.aoj) as ContentControl;
+				ContentControl toolbar = window.Viewer.Template.FindName(StringTable.mq(1060282198), window.Viewer) as ContentControl;
 				toolbar.Visibility = Visibility.Collapsed;
 
 				SetBusy(true);

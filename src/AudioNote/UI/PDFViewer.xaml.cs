@@ -91,10 +91,11 @@ namespace AudioNote.UI
 			// should hold only this run's images.
 			foreach (var file in Directory.EnumerateFiles(SessionBase.workDirectory, "*.png"))
 			{
-				var pm = new PixelMap(file);
+				// Read into memory, so the file is not locked and can be deleted below.
+				var pm = new System.Drawing.Bitmap(new MemoryStream(File.ReadAllBytes(file)));
 				using (var stream = new MemoryStream())
 				{
-					pm.anr().Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+					pm.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 					// Rewinds so the decoder reads from the start. OnLoad copies the pixels during
 					// decoding.
 					stream.Position = 0;

@@ -13,9 +13,9 @@ namespace AudioNote.UI
 		/// <summary>
 		/// Shows the document in the viewer.
 		/// </summary>
-		internal void aom(IDocumentPaginatorSource document)
+		internal void ShowDocument(IDocumentPaginatorSource document)
 		{
-			aoj.Document = document;
+			Viewer.Document = document;
 		}
 	}
 }
