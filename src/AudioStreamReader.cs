@@ -3,13 +3,13 @@ using System.IO;
 using NAudio.Wave;
 
 /// <summary>
-/// 16-bit PCM view of an IMA4 Core Audio recording, decoded by WaveFileReader2. Length and
+/// 16-bit PCM view of an IMA4 Core Audio recording, decoded by CafFileReader. Length and
 /// Position count PCM bytes. Reads decode whole packets and keep the rest of the last one for the
 /// next read; seeks move by whole packets.
 /// </summary>
 internal sealed class AudioStreamReader : WaveStream
 {
-    private readonly WaveFileReader2 reader;
+    private readonly CafFileReader reader;
     private readonly WaveFormat format;
     private byte[] pending = new byte[0];
     private int pendingOffset, pendingCount;
@@ -21,8 +21,8 @@ internal sealed class AudioStreamReader : WaveStream
 
     public AudioStreamReader(Stream stream)
     {
-        reader = new WaveFileReader2(stream);
-        format = new WaveFormat((int)reader.Format.Weight, 16, (int)reader.Format.Reserved);
+        reader = new CafFileReader(stream);
+        format = new WaveFormat((int)reader.Format.SampleRate, 16, (int)reader.Format.ChannelsPerFrame);
     }
 
     public override WaveFormat WaveFormat
@@ -32,13 +32,13 @@ internal sealed class AudioStreamReader : WaveStream
 
     public override long Length
     {
-        get { return reader.DataLength / reader.Format.Checksum * PacketBytes; }
+        get { return reader.DataLength / reader.Format.BytesPerPacket * PacketBytes; }
     }
 
     public override long Position
     {
-        get { return (reader.GetPosition() - reader.DataStart) / reader.Format.Checksum * PacketBytes - pendingCount; }
-        set { reader.SetPosition(reader.DataStart + value / PacketBytes * reader.Format.Checksum); pendingCount = 0; }
+        get { return (reader.GetPosition() - reader.DataStart) / reader.Format.BytesPerPacket * PacketBytes - pendingCount; }
+        set { reader.SetPosition(reader.DataStart + value / PacketBytes * reader.Format.BytesPerPacket); pendingCount = 0; }
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ internal sealed class AudioStreamReader : WaveStream
     /// </summary>
     private int PacketBytes
     {
-        get { return (int)reader.Format.Entries * 2; }
+        get { return (int)reader.Format.FramesPerPacket * 2; }
     }
 
     public override int Read(byte[] buffer, int offset, int count)

@@ -13,28 +13,28 @@ namespace AudioNote
 }
 
 /// <summary>
-/// Names a byte range of a file: Length holds the range's offset and Timestamp its byte count.
+/// Names a byte range of a file: its offset and its byte count.
 /// The text form is "res:offset:count:path:name", the path escaped, so that it may hold ':' and '\',
 /// and the name last, so that the key ends with the entry's extension.
 /// </summary>
 internal sealed class CacheKey
 {
     internal string Path;
-    internal long Length;
-    internal long Timestamp;
+    internal long Offset;
+    internal long Count;
     internal string Name;
 
     internal CacheKey(string path, long offset, long count, string name)
     {
         Path = path;
-        Length = offset;
-        Timestamp = count;
+        Offset = offset;
+        Count = count;
         Name = name;
     }
 
     public override string ToString()
     {
-        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2}:{3}:{4}", AudioNote.Usefuls.FileScheme, Length, Timestamp, Uri.EscapeDataString(Path), Name);
+        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2}:{3}:{4}", AudioNote.Usefuls.FileScheme, Offset, Count, Uri.EscapeDataString(Path), Name);
     }
 
     internal static CacheKey Parse(string key)

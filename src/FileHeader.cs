@@ -6,27 +6,27 @@ using System.IO;
 /// </summary>
 internal sealed class FileHeader
 {
-	public double Weight;
+	public double SampleRate;
 
-	public uint Sections;
+	public uint FormatId;
 
-	public uint Flags;
+	public uint FormatFlags;
 
-	public uint Checksum;
+	public uint BytesPerPacket;
 
-	public uint Entries;
+	public uint FramesPerPacket;
 
-	public uint Reserved;
+	public uint ChannelsPerFrame;
 
 	public FileHeader(Stream s)
 	{
 		EndianBinaryReader reader = new EndianBinaryReader(s, EndianBinaryReader.ByteOrder.LittleEndian);
-		this.Weight = reader.ReadOrderedDouble();
-		this.Sections = reader.ReadOrderedUInt32();
-		this.Flags = reader.ReadOrderedUInt32();
-		this.Checksum = reader.ReadOrderedUInt32();
-		this.Entries = reader.ReadOrderedUInt32();
-		this.Reserved = reader.ReadOrderedUInt32();
+		this.SampleRate = reader.ReadOrderedDouble();
+		this.FormatId = reader.ReadOrderedUInt32();
+		this.FormatFlags = reader.ReadOrderedUInt32();
+		this.BytesPerPacket = reader.ReadOrderedUInt32();
+		this.FramesPerPacket = reader.ReadOrderedUInt32();
+		this.ChannelsPerFrame = reader.ReadOrderedUInt32();
 		// Bits per channel is read only so that the next chunk starts in place.
 		reader.ReadOrderedUInt32();
 	}

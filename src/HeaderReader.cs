@@ -8,12 +8,12 @@ internal sealed class HeaderReader
 {
 	public uint Magic;
 
-	public long Offset;
+	public long Size;
 
 	public HeaderReader(Stream s)
 	{
 		EndianBinaryReader reader = new EndianBinaryReader(s, EndianBinaryReader.ByteOrder.LittleEndian);
 		this.Magic = reader.ReadOrderedUInt32();
-		this.Offset = reader.ReadOrderedInt64();
+		this.Size = reader.ReadOrderedInt64();
 	}
 }

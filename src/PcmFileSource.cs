@@ -16,7 +16,7 @@ public sealed class PcmFileSource : WaveOutPlayer
 	{
 		
 		// Paths with the "res:" prefix are opened as a segment rather than from the file system.
-		if (path.StartsWith("res:"))
+		if (path.StartsWith(AudioNote.Usefuls.FileScheme))
 		{
 			this._stream = SegmentStream.OpenSegment(path);
 		}

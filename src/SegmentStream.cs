@@ -26,9 +26,7 @@ internal sealed class SegmentStream : FileStream
 
     public static SegmentStream OpenDescriptor(CacheKey key)
     {
-        // The key's Length field is passed as the segment offset and its Timestamp field as the
-        // byte count.
-        return Create(key.Path, key.Length, key.Timestamp);
+        return Create(key.Path, key.Offset, key.Count);
     }
 
     /// <summary>

@@ -2,20 +2,20 @@ using System.IO;
 
 internal sealed class VersionHeader
 {
-	public uint totalSize;
+	public uint fileType;
 
-	public ushort majorVersion;
+	public ushort fileVersion;
 
-	public ushort minorVersion;
+	public ushort fileFlags;
 
 	/// <summary>
-	/// Reads a little-endian header: 32-bit total size, then 16-bit major and minor versions.
+	/// Reads the file header: the 32-bit file type, then the 16-bit file version and flags.
 	/// </summary>
 	public VersionHeader(Stream s)
 	{
 		EndianBinaryReader reader = new EndianBinaryReader(s, EndianBinaryReader.ByteOrder.LittleEndian);
-		this.totalSize = reader.ReadOrderedUInt32();
-		this.majorVersion = reader.ReadOrderedUInt16();
-		this.minorVersion = reader.ReadOrderedUInt16();
+		this.fileType = reader.ReadOrderedUInt32();
+		this.fileVersion = reader.ReadOrderedUInt16();
+		this.fileFlags = reader.ReadOrderedUInt16();
 	}
 }

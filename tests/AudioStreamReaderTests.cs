@@ -38,7 +38,7 @@ public class AudioStreamReaderTests
     public void ReadsWholePacketsOfTheDataChunkOnly()
     {
         byte[] file = Recordings.Caff("caff", "ima4", Recordings.Packet(0x07), Recordings.Packet(0x07)).Concat(new byte[46]).ToArray();
-        WaveFileReader2 reader = new WaveFileReader2(new MemoryStream(file));
+        CafFileReader reader = new CafFileReader(new MemoryStream(file));
         byte[] first = new byte[200], second = new byte[200], rest = new byte[4096];
 
         // 200 bytes hold one packet's 128, so one whole packet is read and the next starts in place.
@@ -54,8 +54,8 @@ public class AudioStreamReaderTests
     public void RefusesOtherFilesAndFormats()
     {
         Exception notCaff = Assert.Throws<Exception>(() => new AudioStreamReader(new MemoryStream(Recordings.Caff("RIFF", "ima4"))));
-        Assert.Equal(Localization.Strings.ErrFileIsNotWAV, notCaff.Message);
+        Assert.Equal(Localization.Strings.ErrFileIsNotCaf, notCaff.Message);
         Exception notIma4 = Assert.Throws<Exception>(() => new AudioStreamReader(new MemoryStream(Recordings.Caff("caff", "lpcm"))));
-        Assert.Equal(Localization.Strings.ErrInvalidsWAV, notIma4.Message);
+        Assert.Equal(Localization.Strings.ErrNotIma4, notIma4.Message);
     }
 }

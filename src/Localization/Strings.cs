@@ -5,7 +5,7 @@ namespace Localization
     /// </summary>
     internal static class Strings
     {
-        internal const string ErrFileIsNotWAV = "The file is not a Core Audio recording.";
-        internal const string ErrInvalidsWAV = "The recording is not in the IMA4 format.";
+        internal const string ErrFileIsNotCaf = "The file is not a Core Audio recording.";
+        internal const string ErrNotIma4 = "The recording is not in the IMA4 format.";
     }
 }

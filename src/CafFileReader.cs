@@ -4,9 +4,9 @@ using System.Text;
 using NAudio.Wave;
 
 /// <summary>
-/// Reads and converts a .wav file to another format
+/// Reads the IMA4 audio of a Core Audio (.caf) file and decodes it to 16-bit PCM.
 /// </summary>
-sealed class WaveFileReader2
+sealed class CafFileReader
 {
     internal long DataStart, DataLength;
     internal FileHeader Format;
@@ -18,16 +18,16 @@ sealed class WaveFileReader2
     /// Reads chunks up to the data chunk and leaves the stream positioned at the first data byte.
     /// Throws if the header magic does not match or the format fields are rejected.
     /// </summary>
-    public WaveFileReader2(Stream s)
+    public CafFileReader(Stream s)
     {
         this.s = s;
 
         var header = new VersionHeader(s);
-        if (header.totalSize != 1667327590u)
-            throw new Exception(Localization.Strings.ErrFileIsNotWAV);
+        if (header.fileType != 1667327590u)
+            throw new Exception(Localization.Strings.ErrFileIsNotCaf);
         FileHeader f = null;
 
-        // Chunks that match neither magic are skipped by their Offset. If the data chunk comes
+        // Chunks that match neither magic are skipped by their Size. If the data chunk comes
         // before the format chunk, Format stays null.
         while (s.Position < s.Length)
         {
@@ -35,20 +35,20 @@ sealed class WaveFileReader2
             if (chunk.Magic == 1684370275u)
             {
                 f = new FileHeader(s);
-                if (f.Sections != 1768775988u || f.Checksum == 0u)
-                    throw new Exception(Localization.Strings.ErrInvalidsWAV);
+                if (f.FormatId != 1768775988u || f.BytesPerPacket == 0u)
+                    throw new Exception(Localization.Strings.ErrNotIma4);
             }
             else if (chunk.Magic == 1684108385u)
             {
                 new DataChunk(s);
                 DataStart = s.Position;
-                // A negative Offset means the data length is unknown, so the data is taken to run
+                // A negative Size means the data length is unknown, so the data is taken to run
                 // to the end of the stream.
-                DataLength = chunk.Offset >= 0 ? chunk.Offset - 4L : s.Length - DataStart;
+                DataLength = chunk.Size >= 0 ? chunk.Size - 4L : s.Length - DataStart;
                 break;
             }
             else
-                s.Seek(chunk.Offset, SeekOrigin.Current); //ignore
+                s.Seek(chunk.Size, SeekOrigin.Current); //ignore
         }
 
         // Format is null when no format chunk was found before the data, and ReadPcm then fails.
@@ -73,10 +73,10 @@ sealed class WaveFileReader2
     {
         var samplecount = count / 2;
         // Reads the whole blocks whose samples fit, e.g. count 4096 gives 2048 samples; with
-        // Checksum 256 and Entries 505 this reads 2048/505 = 4 blocks of 256 bytes. Reads stop at
-        // the end of the data chunk.
-        var bytestoread = (int)(samplecount / Format.Entries * Format.Checksum);
-        var inputFormat = new WaveFormat((int)Format.Weight, (int)Format.Flags, (int)Format.Reserved);
+        // BytesPerPacket 256 and FramesPerPacket 505 this reads 2048/505 = 4 blocks of 256 bytes.
+        // Reads stop at the end of the data chunk.
+        var bytestoread = (int)(samplecount / Format.FramesPerPacket * Format.BytesPerPacket);
+        var inputFormat = new WaveFormat((int)Format.SampleRate, (int)Format.FormatFlags, (int)Format.ChannelsPerFrame);
         var indata = new byte[bytestoread];
         long toread = Math.Min(bytestoread, DataStart + DataLength - s.Position);
         var decoder = new ImaAdpcmDecoder();
@@ -84,7 +84,7 @@ sealed class WaveFileReader2
         int read = s.Read(indata, 0, (int)Math.Min(toread, indata.Length));
         if (read == 0) return 0; //EOF
 
-        var samples = decoder.Decode(indata, (int)Format.Checksum, read);
+        var samples = decoder.Decode(indata, (int)Format.BytesPerPacket, read);
         for (var i = 0; i < samples.Length; i++)
         {
             // Each sample is written little-endian, low byte first, so outdata must hold offset +
@@ -103,7 +103,7 @@ sealed class WaveFileReader2
         if (s != null) { s.Close(); s.Dispose(); s = null; }
     }
 
-    ~WaveFileReader2() { if (s != null) s.Dispose(); }
+    ~CafFileReader() { if (s != null) s.Dispose(); }
 
     static string typeToString(long type)
     {
