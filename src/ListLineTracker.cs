@@ -9,7 +9,7 @@ sealed class ListLineTracker
 {
     int[] lineIndex;
     int numLines;
-    PlaylistEntry[] listFormat;
+    ListLineFormat[] listFormat;
     TextBox textBox;
 
     public ListLineTracker()
@@ -19,11 +19,9 @@ sealed class ListLineTracker
         lineIndex = new int[textBox.LineCount + 1];
         lineIndex[0] = 0;
         
-        int i = 0;
-        int k = 0;
-        
-        i = 1; k = 1;
-            
+        int i = 1;
+        int k = 1;
+
         // Records the offset after each newline as the start of a line.
         for (;i < (textBox.Text.Length + 1); i++)
         {
@@ -37,16 +35,16 @@ sealed class ListLineTracker
 
         // Entries are filled lazily by PopulateFormat; the extra slot stands for the end of the
         // text.
-        listFormat = new PlaylistEntry[numLines + 1];
+        listFormat = new ListLineFormat[numLines + 1];
     }
 
 
-    public void ApplyListKind(HighlightKind type, int startLine)
+    public void ApplyListKind(ListKind type, int startLine)
     {
         ReapplyRange(type, startLine, startLine);
     }
 
-    public void ReapplyRange(HighlightKind type, int startLine, int endLine)
+    public void ReapplyRange(ListKind type, int startLine, int endLine)
     {
         ElapsedTimer log = new ElapsedTimer();
         log.Start("start updatelist");
@@ -60,7 +58,7 @@ sealed class ListLineTracker
         {
             PopulateFormat(i);
 
-            if (!listFormat[i].GetActive() || listFormat[i].GetSource() != type)
+            if (!listFormat[i].GetActive() || listFormat[i].GetKind() != type)
                 needsFormat = true;
         }
 
@@ -81,12 +79,12 @@ sealed class ListLineTracker
                 AudioNote.MainWindow.Instance.InsertText(
                     null,
                     lineIndex[j],
-                    listFormat[j].GetIndex() + listFormat[j].GetTitle().Length);
+                    listFormat[j].GetIndent() + listFormat[j].GetBullet().Length);
                 listFormat[j].SetActive(false);
-                extraCharsToInsert -= listFormat[j].GetIndex() + listFormat[j].GetTitle().Length;
+                extraCharsToInsert -= listFormat[j].GetIndent() + listFormat[j].GetBullet().Length;
 
                 // Removal alone is the toggle-off case.
-                if (listFormat[j].GetSource() == type && !needsFormat)
+                if (listFormat[j].GetKind() == type && !needsFormat)
                     continue;
             }
 
@@ -94,7 +92,7 @@ sealed class ListLineTracker
             FormatLine(type, j);
 
             log.Start("insert bullet");
-            string inserted = new String(' ', listFormat[j].GetIndex()) + listFormat[j].GetTitle();
+            string inserted = new String(' ', listFormat[j].GetIndent()) + listFormat[j].GetBullet();
             AudioNote.MainWindow.Instance.InsertText(inserted, lineIndex[j], 0);
             extraCharsToInsert += inserted.Length;
         }
@@ -112,26 +110,26 @@ sealed class ListLineTracker
             if (!listFormat[j].GetActive())
                 break;
 
-            PlaylistEntry tempF = listFormat[j];
+            ListLineFormat oldFormat = listFormat[j];
 
-            FormatLine(listFormat[j].GetSource(), j);
+            FormatLine(listFormat[j].GetKind(), j);
 
-            if (!tempF.Equals(listFormat[j]))
+            if (!oldFormat.Equals(listFormat[j]))
             {
-                string inserted = new String(' ', listFormat[j].GetIndex()) + listFormat[j].GetTitle();
+                string inserted = new String(' ', listFormat[j].GetIndent()) + listFormat[j].GetBullet();
 
                 AudioNote.MainWindow.Instance.InsertText(
                     inserted,
                     lineIndex[j],
-                    tempF.GetIndex() + tempF.GetTitle().Length);
+                    oldFormat.GetIndent() + oldFormat.GetBullet().Length);
 
-                extraCharsToInsert += inserted.Length - (tempF.GetIndex() + tempF.GetTitle().Length);
+                extraCharsToInsert += inserted.Length - (oldFormat.GetIndent() + oldFormat.GetBullet().Length);
             }
         }
         log.Stop();
     }
 
-    private void FormatLine(HighlightKind type, int line)
+    private void FormatLine(ListKind type, int line)
     {
         // An empty list starts at 5 columns, and each nested level is 5 columns deeper than the
         // widest indent above it.
@@ -150,12 +148,12 @@ sealed class ListLineTracker
             if (!listFormat[i].GetActive())
                 break;
 
-            maxIndent = Math.Max(maxIndent, listFormat[i].GetIndex());
+            maxIndent = Math.Max(maxIndent, listFormat[i].GetIndent());
             indent = maxIndent + INDENT;
 
-            if (listFormat[i].GetSource() == type)
+            if (listFormat[i].GetKind() == type)
             {
-                indent = listFormat[i].GetIndex();
+                indent = listFormat[i].GetIndent();
                 previousLine = i;
                 break;
             }
@@ -163,24 +161,24 @@ sealed class ListLineTracker
 
         string bullet = null;
 
-        if (type != HighlightKind.NONE && previousLine >= 0)
+        if (type != ListKind.NONE && previousLine >= 0)
         {
             int k = line - 1;
             // Skips deeper nested lines; the sequence continues only if all lines between are
             // deeper.
-            for (; k > previousLine && listFormat[k].GetIndex() > indent; --k)
+            for (; k > previousLine && listFormat[k].GetIndent() > indent; --k)
             {
             }
 
             if (k == previousLine)
             {
-                string previousBullet = listFormat[k].GetTitle();
+                string previousBullet = listFormat[k].GetBullet();
 
-                if (type == HighlightKind.NUMBER)
+                if (type == ListKind.NUMBER)
                     bullet = (int.Parse(previousBullet.Substring(0, previousBullet.Length - 2)) + 1).ToString() + ".\t";
 
                 // Letters stop at 'Z', and the next line falls back to the default title.
-                if (type == HighlightKind.LETTER && previousBullet[0] != 'Z')
+                if (type == ListKind.LETTER && previousBullet[0] != 'Z')
                     bullet = new string((char)(previousBullet[0] + 1), 1) + ".\t";
             }
         }
@@ -188,15 +186,15 @@ sealed class ListLineTracker
         // A list starts at the first marker of its kind, which PopulateFormat reads back.
         if (bullet == null)
         {
-            if (type == HighlightKind.NONE)
+            if (type == ListKind.NONE)
                 bullet = "\u2022\t";
-            if (type == HighlightKind.NUMBER)
+            if (type == ListKind.NUMBER)
                 bullet = "1.\t";
-            if (type == HighlightKind.LETTER)
+            if (type == ListKind.LETTER)
                 bullet = "A.\t";
         }
 
-        listFormat[line] = new PlaylistEntry(true, type, indent, bullet);
+        listFormat[line] = new ListLineFormat(true, type, indent, bullet);
     }
 
     private void PopulateFormat(int lineIndex)
@@ -204,7 +202,7 @@ sealed class ListLineTracker
         if (listFormat[lineIndex] == null)
         {
             // Default = no bullet, no indent
-            listFormat[lineIndex] = new PlaylistEntry(false, HighlightKind.NONE, 0, null);
+            listFormat[lineIndex] = new ListLineFormat(false, ListKind.NONE, 0, null);
 
             // The end-of-text slot is never parsed.
             if (lineIndex == numLines) return;
@@ -226,7 +224,7 @@ sealed class ListLineTracker
             }
             else if (c == '\u2022')
             {
-                listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.NONE, indentAmount, "\u2022\t");
+                listFormat[lineIndex] = new ListLineFormat(true, ListKind.NONE, indentAmount, "\u2022\t");
             }
             else if (Char.IsNumber(c))
             {
@@ -237,13 +235,13 @@ sealed class ListLineTracker
                 if (digitsEnd >= textBox.Text.Length - 1 || textBox.Text[digitsEnd] != '.' || textBox.Text[digitsEnd + 1] != '\t')
                     return;
 
-                listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.NUMBER, indentAmount, textBox.Text.Substring(q, digitsEnd - q + 2));
+                listFormat[lineIndex] = new ListLineFormat(true, ListKind.NUMBER, indentAmount, textBox.Text.Substring(q, digitsEnd - q + 2));
             }
             else if (Char.IsLetter(c) && q < textBox.Text.Length - 2 && textBox.Text[q + 1] == '.' &&
                 textBox.Text[q + 2] == '\t')
             {
                 // Could be a bullet?
-                listFormat[lineIndex] = new PlaylistEntry(true, HighlightKind.LETTER, indentAmount, textBox.Text.Substring(q, 3));
+                listFormat[lineIndex] = new ListLineFormat(true, ListKind.LETTER, indentAmount, textBox.Text.Substring(q, 3));
             }
         }
     }
@@ -268,9 +266,9 @@ sealed class ListLineTracker
     }
 
     // What kind of bullet? Only valid if HasListMarker = true
-    public HighlightKind GetListKind(int lineIndex)
+    public ListKind GetListKind(int lineIndex)
     {
         PopulateFormat(lineIndex);
-        return listFormat[lineIndex].GetSource();
+        return listFormat[lineIndex].GetKind();
     }
 }

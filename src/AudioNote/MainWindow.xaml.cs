@@ -2665,7 +2665,7 @@ namespace AudioNote
 			ListLineTracker bulletPicker = new ListLineTracker();
 			Boolean atSelection = (TextPad.SelectionLength > 0);
 
-			bulletPicker.ReapplyRange((HighlightKind)(currentBullet == BulletPlainButton ?
+			bulletPicker.ReapplyRange((ListKind)(currentBullet == BulletPlainButton ?
 				0 : (currentBullet == BulletDashedButton ? 1 : 2)),
 				bulletPicker.GetLineIndex(atSelection ? TextPad.SelectionStart : TextPad.CaretIndex),
 				bulletPicker.GetLineIndex(atSelection ? (TextPad.SelectionLength + TextPad.SelectionStart - 1) : TextPad.CaretIndex));

@@ -1,7 +1,7 @@
 /// <summary>
 /// Kind of list marker on a line; the values follow the three bullet buttons.
 /// </summary>
-internal enum HighlightKind
+internal enum ListKind
 {
     NONE,
     NUMBER,
