@@ -12,7 +12,7 @@ using System.Linq;
 
 public sealed class InkGroup
 {
-    public static Guid WeightGuid = new Guid("1de4b1e7-09b2-455d-8e1e-d7238dc3a218");
+    public static Guid TimeGuid = new Guid("1de4b1e7-09b2-455d-8e1e-d7238dc3a218");
     public static Guid IdGuid = new Guid("a5b6a086-a090-40f6-95bf-8a8c3a91d726");
     /// <summary>
     /// Shared by all groups. The parsers and GroupStrokes raise it, and new strokes take ids above
@@ -46,7 +46,7 @@ public sealed class InkGroup
 
     public override string ToString()
     {
-        // Each stroke is written as its rounded bounds, weight, pen width, id and colour, followed
+        // Each stroke is written as its rounded bounds, time, pen width, id and colour, followed
         // by its points as a comma list.
         StringBuilder sb = new StringBuilder("<Canvas>\n");
         for (int i = 0; i < GetStrokes().Count; i++)
@@ -84,7 +84,7 @@ public sealed class InkGroup
         sb.Append((int)bounds.Height);
         sb.Append(',');
         // A stroke without a time is written with -1, as the parsers mark a missing one.
-        sb.Append(Convert.ToString(stroke.ContainsPropertyData(WeightGuid) ? stroke.GetPropertyData(WeightGuid) : -1.0, CultureInfo.InvariantCulture));
+        sb.Append(Convert.ToString(stroke.ContainsPropertyData(TimeGuid) ? stroke.GetPropertyData(TimeGuid) : -1.0, CultureInfo.InvariantCulture));
         // Field 5 stays empty, so the width is field 6, as ParseTextGroups reads it.
         sb.Append(",,");
         sb.Append(stroke.DrawingAttributes.Width.ToString(CultureInfo.InvariantCulture));
@@ -158,9 +158,9 @@ public sealed class InkGroup
                     DrawingAttributes drawingAttributes = new DrawingAttributes();
                     drawingAttributes.FitToCurve = true;
 
-                    // -1 marks a weight or id that the XML did not supply. These values are still
+                    // -1 marks a time or id that the XML did not supply. These values are still
                     // stored on the stroke.
-                    double penWidth = -1;
+                    double strokeTime = -1;
                     int strokeIndex = -1;
                     foreach (XmlNode node2 in strokeProperty)
                     {
@@ -177,16 +177,16 @@ public sealed class InkGroup
                             {
                                 string[] parts = curValue.Split(',');
                                 // Fields 0-3 are skipped and field 5 is ignored. Field 4 is the
-                                // weight, 6 the pen width, 7 the stroke id, and 8-11 are R, G, B,
+                                // time, 6 the pen width, 7 the stroke id, and 8-11 are R, G, B,
                                 // A as scRGB floats.
                                 int index = 4;
-                                penWidth = double.Parse(parts[index++], CultureInfo.InvariantCulture);
+                                strokeTime = double.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 ++index;
                                 drawingAttributes.Width = double.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 drawingAttributes.Height = drawingAttributes.Width;
                                 strokeIndex = int.Parse(parts[index++]);
 
-                                MaxStrokeId = Math.Max(MaxStrokeId, (int)strokeIndex);
+                                MaxStrokeId = Math.Max(MaxStrokeId, strokeIndex);
 
                                 float r = float.Parse(parts[index++], CultureInfo.InvariantCulture);
                                 float g = float.Parse(parts[index++], CultureInfo.InvariantCulture);
@@ -212,7 +212,7 @@ public sealed class InkGroup
                     }
                     Stroke stroke = new Stroke(points);
                     stroke.DrawingAttributes = drawingAttributes;
-                    stroke.AddPropertyData(WeightGuid, penWidth);
+                    stroke.AddPropertyData(TimeGuid, strokeTime);
                     stroke.AddPropertyData(IdGuid, strokeIndex);
                     tmpStrokeCollection.Add(stroke);
                 }
@@ -249,7 +249,7 @@ public sealed class InkGroup
                     DrawingAttributes drawingAttributes = new DrawingAttributes();
                     drawingAttributes.FitToCurve = true;
 
-                    double penWidth = -1;
+                    double strokeTime = -1;
                     int strokeIndex = -1;
                     // A stroke with no colour entries ends up fully transparent black.
                     float r = 0, g = 0, b = 0, a = 0;
@@ -280,18 +280,18 @@ public sealed class InkGroup
                             }
                             if (curName == "penWidth")
                             {
-                                drawingAttributes.Width = (double.Parse(curValue));
+                                drawingAttributes.Width = double.Parse(curValue);
                                 drawingAttributes.Height = drawingAttributes.Width;
                             }
                             if (curName == "bounds")
                             {
-                                // The "bounds" value is stored as the stroke's weight property.
-                                penWidth = (double.Parse(curValue));
+                                // The "bounds" value is stored as the stroke's time.
+                                strokeTime = double.Parse(curValue);
                             }
                             if (curName == "strokeIndex")
                             {
-                                strokeIndex = (int.Parse(curValue));
-                                MaxStrokeId = Math.Max(MaxStrokeId, (int)strokeIndex);
+                                strokeIndex = int.Parse(curValue);
+                                MaxStrokeId = Math.Max(MaxStrokeId, strokeIndex);
                             }
                             if (curName == "StylusPoints")
                             {
@@ -312,7 +312,7 @@ public sealed class InkGroup
                     // The colour is set after the loop, because the A, R, G and B values arrive as
                     // separate entries in any order. Missing channels stay 0.
                     stroke.DrawingAttributes.Color = Color.FromScRgb(a, r, g, b);
-                    stroke.AddPropertyData(WeightGuid, penWidth);
+                    stroke.AddPropertyData(TimeGuid, strokeTime);
                     stroke.AddPropertyData(IdGuid, strokeIndex);
                     tmpStrokeCollection.Add(stroke);
                 }
@@ -364,7 +364,7 @@ public sealed class InkGroup
         // Strokes are ordered by stroke id, not by group order. Merged groups therefore keep the
         // order in which the strokes were drawn.
         strokes_as_list.Sort(new StrokeIndexComparer());
-        return new System.Windows.Ink.StrokeCollection(strokes_as_list);
+        return new StrokeCollection(strokes_as_list);
     }
 
     public static List<InkGroup> GroupStrokes(StrokeCollection strokes)

@@ -978,7 +978,7 @@ namespace AudioNote
 			// example, a 4-character selection at 95 s makes those 4 entries 95.
 			double selectionStart = getCurrentTime();
 			foreach (Stroke s in InkPad.GetSelectedStrokes())
-				s.AddPropertyData(InkGroup.WeightGuid, selectionStart);
+				s.AddPropertyData(InkGroup.TimeGuid, selectionStart);
 
 			int selectionLength = TextPad.SelectionLength;
 			for (int i = TextPad.SelectionStart; i < selectionLength + TextPad.SelectionStart; i++)
@@ -1235,8 +1235,8 @@ namespace AudioNote
 		public void OnStrokeCollected(object eventSender, InkCanvasStrokeCollectedEventArgs eventArgs)
 		{
 			System.Diagnostics.Trace.WriteLine("Stroke collection");
-			if (!eventArgs.Stroke.ContainsPropertyData(InkGroup.WeightGuid))
-				eventArgs.Stroke.AddPropertyData(InkGroup.WeightGuid, getCurrentTime());
+			if (!eventArgs.Stroke.ContainsPropertyData(InkGroup.TimeGuid))
+				eventArgs.Stroke.AddPropertyData(InkGroup.TimeGuid, getCurrentTime());
 			if (!eventArgs.Stroke.ContainsPropertyData(InkGroup.IdGuid))
 				eventArgs.Stroke.AddPropertyData(InkGroup.IdGuid, ++InkGroup.MaxStrokeId);
 			SessionBase.CurrentNote.ModifiedTime = DateTime.Now;
@@ -1490,7 +1490,7 @@ namespace AudioNote
 				{
 					Stroke s = ComputeHitStroke(pt);
 					if (s != null)
-						wantValue = s.ContainsPropertyData(InkGroup.WeightGuid) ? (double)s.GetPropertyData(InkGroup.WeightGuid) : -1.0;
+						wantValue = s.ContainsPropertyData(InkGroup.TimeGuid) ? (double)s.GetPropertyData(InkGroup.TimeGuid) : -1.0;
 				}
 
 				// Touching a timed word or stroke seeks there at once. Holding the button for 1 s
@@ -1567,7 +1567,7 @@ namespace AudioNote
 
 				Stroke s = ComputeHitStroke(pt);
 				if (s != null)
-					retValue = s.ContainsPropertyData(InkGroup.WeightGuid) ? (double)s.GetPropertyData(InkGroup.WeightGuid) : -1.0;
+					retValue = s.ContainsPropertyData(InkGroup.TimeGuid) ? (double)s.GetPropertyData(InkGroup.TimeGuid) : -1.0;
 				else
 					return -2;
 			}

@@ -107,8 +107,8 @@ namespace AudioNote.UI {
       foreach(Stroke stroke in inkCanvas.Strokes) {
         // Strokes without a time value get -1, which keeps them out of the window for positions of
         // 2 or more.
-        double yTop = stroke.ContainsPropertyData(InkGroup.WeightGuid) ? (double)stroke.GetPropertyData(InkGroup.WeightGuid) : -1.0;
-        if(simulatedDumpY <= yTop - 0.25 || simulatedDumpY >= yTop + 3) continue;
+        double strokeTime = stroke.ContainsPropertyData(InkGroup.TimeGuid) ? (double)stroke.GetPropertyData(InkGroup.TimeGuid) : -1.0;
+        if(simulatedDumpY <= strokeTime - 0.25 || simulatedDumpY >= strokeTime + 3) continue;
 
         // The stroke is copied and recoloured, so the strokes in inkCanvas keep their colour.
         Stroke simulatedStroke = stroke.Clone();
