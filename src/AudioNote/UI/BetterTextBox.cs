@@ -26,7 +26,7 @@ namespace AudioNote.UI {
         int searchLength = 0;
         int[] CharToLine = null;
         int[] LineToChar = null;
-        List<ThumbnailSlot> grid = null;
+        List<HighlightSlot> grid = null;
         public double LineHeight;
 
         public BetterTextBox() {
@@ -163,12 +163,12 @@ namespace AudioNote.UI {
         }
 
         /// <summary>
-        /// Builds one ThumbnailSlot per line. Each slot's span runs from that line's first
+        /// Builds one HighlightSlot per line. Each slot's span runs from that line's first
         /// character up to the next line's first character, or to the end of the text for the last
         /// line.
         /// </summary>
         public void LoadHighlights() {
-            grid = new List<ThumbnailSlot>();
+            grid = new List<HighlightSlot>();
             int[] lineindex = new int[LineCount];
             for (int i = 0; i < lineindex.Length; i++) {
                 lineindex[i] = GetCharacterIndexFromLineIndex(i);
@@ -176,7 +176,7 @@ namespace AudioNote.UI {
             for (int i = 0; i < lineindex.Length; i++) {
                 int pos = lineindex[i];
                 int len = (i == lineindex.Length - 1 ? Text.Length : lineindex[i + 1]) - pos;
-                ThumbnailSlot h = new ThumbnailSlot(pos, GenerateHighlightImage(pos, len));
+                HighlightSlot h = new HighlightSlot(pos, GenerateHighlightImage(pos, len));
                 grid.Add(h);
             }
             InvalidateVisual();
@@ -191,7 +191,7 @@ namespace AudioNote.UI {
             // before offset and nothing is regenerated.
             int endline = length > 0 ? GetLineIndexFromCharacterIndex(offset + length - 1) : line - 1;
             for (int i = endline; i >= line; i--) {
-                grid[i].Thumbnail = GenerateHighlightImage(grid[i].Index, (i == grid.Count - 1 ? Text.Length : grid[i + 1].Index) - grid[i].Index);
+                grid[i].Image = GenerateHighlightImage(grid[i].Start, (i == grid.Count - 1 ? Text.Length : grid[i + 1].Start) - grid[i].Start);
             }
             InvalidateVisual();
         }
@@ -218,8 +218,8 @@ namespace AudioNote.UI {
             endpos -= chars_added;
 
             for (int i = grid.Count - 1; i >= 0; i--) {
-                if (grid[i].Index > endpos) {
-                    grid[i].Index += chars_added - chars_removed;
+                if (grid[i].Start > endpos) {
+                    grid[i].Start += chars_added - chars_removed;
                 }
                 else if (i < line) {
                     break;
@@ -233,7 +233,7 @@ namespace AudioNote.UI {
             // order. Each slot's span ends at the slot that follows it.
             for (int i = endline; i >= line; i--) {
                 int pos = GetCharacterIndexFromLineIndex(i);
-                ThumbnailSlot h = new ThumbnailSlot(pos, GenerateHighlightImage(pos, (line < grid.Count ? grid[line].Index : Text.Length) - pos));
+                HighlightSlot h = new HighlightSlot(pos, GenerateHighlightImage(pos, (line < grid.Count ? grid[line].Start : Text.Length) - pos));
                 if (line < grid.Count) {
                     grid.Insert(line, h);
                 }
@@ -283,9 +283,9 @@ namespace AudioNote.UI {
                             BitmapSource a = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hbitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                             DeleteObject(hbitmap);
                             image = new System.Windows.Controls.Image();
-                            ((System.Windows.Controls.Image)image).Source = a;
-                            ((System.Windows.Controls.Image)image).Height = m_bm.Height;
-                            ((System.Windows.Controls.Image)image).Width = m_bm.Width;
+                            image.Source = a;
+                            image.Height = m_bm.Height;
+                            image.Width = m_bm.Width;
                         }
                     }
                 }
@@ -302,8 +302,8 @@ namespace AudioNote.UI {
             // order.
             if (grid != null) {
                 for (int i = 0; i < grid.Count; i++) {
-                    if (grid[i].Thumbnail != null) {
-                        drawingContext.DrawImage(grid[i].Thumbnail.Source, new Rect(0, i * LineHeight + 2, grid[i].Thumbnail.Width, FontSize + 2));
+                    if (grid[i].Image != null) {
+                        drawingContext.DrawImage(grid[i].Image.Source, new Rect(0, i * LineHeight + 2, grid[i].Image.Width, FontSize + 2));
                     }
                 }
             }

@@ -24,8 +24,8 @@ namespace AudioNote.UI {
     private double paddingToStart;
     private double headerOffset;
     private double _fullDumpEndY = double.MaxValue;
-    private List<GridPoint> exposedRegions = new List<GridPoint>();
-    private List<GridPoint> _exposedRegionsPrev;
+    private List<WordRange> exposedRegions = new List<WordRange>();
+    private List<WordRange> _exposedRegionsPrev;
     private StrokeCollection _includedStrokes = new StrokeCollection();
     private StrokeCollection _strokesPretreated;
     private ElapsedTimer timer = new ElapsedTimer();
@@ -80,7 +80,7 @@ namespace AudioNote.UI {
       simulatedDumpY = screenOffsetToLine;
 
       _exposedRegionsPrev = exposedRegions;
-      exposedRegions = new List<GridPoint>();
+      exposedRegions = new List<WordRange>();
 
       string text = textBox.Text;
       int index;
@@ -97,7 +97,7 @@ namespace AudioNote.UI {
         // A word ends at whitespace or at a line wrap, so a wrapped word becomes separate regions,
         // one per line.
         for(wordEnd = wordStart; wordEnd < text.Length && !char.IsWhiteSpace(text[wordEnd]) && textBox.GetLineIndexFromCharacterIndex(wordEnd) == indexOfLine; ++wordEnd) ;
-        exposedRegions.Add(new GridPoint(wordStart, wordEnd - wordStart));
+        exposedRegions.Add(new WordRange(wordStart, wordEnd - wordStart));
         // Skips past the word so later characters of it are not rechecked.
         index = wordEnd - 1;
       }
@@ -137,7 +137,7 @@ namespace AudioNote.UI {
       }
       return true;
     }
-    private bool exposedRegionsAreEqual(List<GridPoint> a, List<GridPoint> b) {
+    private bool exposedRegionsAreEqual(List<WordRange> a, List<WordRange> b) {
       if(a.Count != b.Count) return false;
       for(int i = 0; i < a.Count; ++i) {
         if(!a[i].IsSameAs(b[i]))
@@ -152,7 +152,7 @@ namespace AudioNote.UI {
       base.OnRender(drawingContext);
       if(isEnabled == true) {
         timer.Start("detectpass");
-        foreach(GridPoint wordBoundary in exposedRegions) {
+        foreach(WordRange wordBoundary in exposedRegions) {
           _fullDumpEndY = Math.Min(_fullDumpEndY, TryRenderRegion(drawingContext, wordBoundary));
         }
 
@@ -169,7 +169,7 @@ namespace AudioNote.UI {
     /// by one as formatted text, and their advance width is added to the previous glyph, or to the
     /// start offset when no glyph precedes them, so later glyphs stay in place.
     /// </summary>
-    private double TryRenderRegion(DrawingContext drawingContext, GridPoint wordBoundary) {
+    private double TryRenderRegion(DrawingContext drawingContext, WordRange wordBoundary) {
       if(_text == null)
         _text = new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch);
 
@@ -179,13 +179,13 @@ namespace AudioNote.UI {
       timer.Start("renderoverlay");
 
       timer.Start("calctext");
-      Rect boundOfWords = textBox.GetRectFromCharacterIndex(wordBoundary.X);
+      Rect boundOfWords = textBox.GetRectFromCharacterIndex(wordBoundary.Start);
       boundOfWords.X += paddingToStart + 0.25;
       boundOfWords.Y += textBox.Padding.Top + 0.75;
 
       timer.Start("drawtext");
       timer.Start("drawglyphs");
-      char[] chars = textBox.Text.Substring(wordBoundary.X, wordBoundary.Y).ToCharArray();
+      char[] chars = textBox.Text.Substring(wordBoundary.Start, wordBoundary.Length).ToCharArray();
       List<double> renderingWidths = new List<double>();
       List<ushort> glyphs = new List<ushort>();
       double missingStartOffsetFitting = 0;
@@ -197,7 +197,7 @@ namespace AudioNote.UI {
         } catch(Exception) {
           if(renderingWidths.Count == 0) missingStartOffsetFitting += textBox.FontSize * MatrixTables.GetSecondaryGlyphWidth(chars[i]);
           else renderingWidths[renderingWidths.Count - 1] += textBox.FontSize * MatrixTables.GetSecondaryGlyphWidth(chars[i]);
-          yOffsetCauseFirstFailed = Math.Min(yOffsetCauseFirstFailed, RenderBackupOnRegionFailure(drawingContext, new GridPoint(wordBoundary.X + i, 1)));
+          yOffsetCauseFirstFailed = Math.Min(yOffsetCauseFirstFailed, RenderBackupOnRegionFailure(drawingContext, new WordRange(wordBoundary.Start + i, 1)));
         }
       }
 
@@ -223,15 +223,15 @@ namespace AudioNote.UI {
     /// Fallback drawing through FormattedText, used when no glyph typeface is available or a
     /// character has no glyph.
     /// </summary>
-    private double RenderBackupOnRegionFailure(DrawingContext drawingContext, GridPoint wordBoundary) {
+    private double RenderBackupOnRegionFailure(DrawingContext drawingContext, WordRange wordBoundary) {
       if(_text == null)
         _text = new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch);
 
       timer.Start("renderoverlay");
-      FormattedText text = new FormattedText(textBox.Text.Substring(wordBoundary.X, wordBoundary.Y), System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, this._text, textBox.FontSize, Brushes.Blue);
+      FormattedText text = new FormattedText(textBox.Text.Substring(wordBoundary.Start, wordBoundary.Length), System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, this._text, textBox.FontSize, Brushes.Blue);
 
       timer.Start("calctext");
-      Rect boundOfWords = textBox.GetRectFromCharacterIndex(wordBoundary.X);
+      Rect boundOfWords = textBox.GetRectFromCharacterIndex(wordBoundary.Start);
       boundOfWords.X += Properties.Settings.Default.Margin;
       boundOfWords.Y = boundOfWords.Y + textBox.Padding.Top + 1.5;
 
