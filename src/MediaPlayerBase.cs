@@ -15,7 +15,7 @@ public abstract class MediaPlayerBase : IPlaybackListener
 	/// Held weakly so the player does not keep its listener alive; events are dropped once the
 	/// listener is collected.
 	/// </summary>
-	WeakReference _playbackStoped;
+	WeakReference _listener;
 
 
 
@@ -31,17 +31,17 @@ public abstract class MediaPlayerBase : IPlaybackListener
 	/// <summary>
 	/// Start playback
 	/// </summary>
-	public abstract void Play2();
+	public abstract void Play();
 
 	/// <summary>
 	/// Pause playback
 	/// </summary>
-	public abstract void Pause2();
+	public abstract void Pause();
 
 	/// <summary>
 	/// Go to position
 	/// </summary>
-	public abstract void Seek(double Seconds, bool AutoOverload);
+	public abstract void Seek(double seconds, bool continuePlay);
 
 	/// <summary>
 	/// Get total length of file in seconds
@@ -71,29 +71,29 @@ public abstract class MediaPlayerBase : IPlaybackListener
 	public abstract bool CanLoop();
 	public abstract bool HasError();
 
-	public void SetListener(IPlaybackListener saver)
+	public void SetListener(IPlaybackListener listener)
 	{
-		this._playbackStoped = new WeakReference(saver);
+		this._listener = new WeakReference(listener);
 	}
 
 	/// <summary>
 	/// Forwards to the listener only while it is still alive: the target is read once and then
 	/// checked.
 	/// </summary>
-	public virtual void PlaybackStopped(bool dontDelete)
+	public virtual void PlaybackStopped(bool completed)
 	{
-		IPlaybackListener listener = this._playbackStoped != null ? (IPlaybackListener)this._playbackStoped.Target : null;
+		IPlaybackListener listener = this._listener != null ? (IPlaybackListener)this._listener.Target : null;
 		if (listener != null)
 		{
-			listener.PlaybackStopped(dontDelete);
+			listener.PlaybackStopped(completed);
 		}
 	}
-	public virtual void PlaybackError(object ev)
+	public virtual void PlaybackError(object error)
 	{
-		IPlaybackListener listener = this._playbackStoped != null ? (IPlaybackListener)this._playbackStoped.Target : null;
+		IPlaybackListener listener = this._listener != null ? (IPlaybackListener)this._listener.Target : null;
 		if (listener != null)
 		{
-			listener.PlaybackError(ev);
+			listener.PlaybackError(error);
 		}
 	}
 

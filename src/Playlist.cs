@@ -89,7 +89,7 @@ public sealed class Playlist : MediaPlayerBase
         throw new Exception("Not Supported");
     }
 
-    public override void Play2()
+    public override void Play()
     {
         if (currentPlayer < 0)
             return;
@@ -99,14 +99,14 @@ public sealed class Playlist : MediaPlayerBase
             Seek(0);
         }
 
-        players[currentPlayer].Play2();
+        players[currentPlayer].Play();
     }
 
-    public override void Pause2()
+    public override void Pause()
     {
         if (currentPlayer < 0)
             return;
-        players[currentPlayer].Pause2();
+        players[currentPlayer].Pause();
     }
 
     public override void Seek(double inputTime, bool continuePlay = false)
@@ -150,7 +150,7 @@ public sealed class Playlist : MediaPlayerBase
         log.Start("calling current pause");
         if (currentPlayer != currentFile)
         {
-            players[currentPlayer].Pause2();
+            players[currentPlayer].Pause();
         }
 
         log.Start("calling new Timeseek");
@@ -163,7 +163,7 @@ public sealed class Playlist : MediaPlayerBase
         {
             if (wasPlaying)
             {
-                players[currentFile].Play2();
+                players[currentFile].Play();
             }
         }
         currentPlayer = currentFile;
@@ -233,23 +233,23 @@ public sealed class Playlist : MediaPlayerBase
     }
 
 
-    public override void PlaybackStopped(bool base_call)
+    public override void PlaybackStopped(bool completed)
     {
-        if (base_call)
+        if (completed)
         {
             // A track ending moves on to the next from its start; only the last one reports the
             // stop to the base.
             if(currentPlayer != players.Count-1)
             {
                 // The post-increment pauses the finished track and then moves the index forward.
-                players[currentPlayer++].Pause2();
+                players[currentPlayer++].Pause();
                 players[currentPlayer].Seek(0,false);
-                players[currentPlayer].Play2();
+                players[currentPlayer].Play();
             } else
             {
                 reachedEnd = true;
-                players[currentPlayer].Pause2();
-                base.PlaybackStopped(base_call);
+                players[currentPlayer].Pause();
+                base.PlaybackStopped(completed);
             }
         }
     }

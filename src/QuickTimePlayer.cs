@@ -19,12 +19,11 @@ public class QuickTimePlayer : MediaPlayerBase
 
 	public QuickTimePlayer(Control parent)
 	{
-		var owner = parent;
 		// The control is created on the current dispatcher thread, where the ActiveX object must
 		// live.
 		Dispatcher.CurrentDispatcher.Invoke((Action)delegate
 		{
-			this.quickTimeControl = CreateQtCTRL(owner);
+			this.quickTimeControl = CreateQuickTimeControl(parent);
 		});
 
 		this.quickTimeControl.AutoPlay = false.ToString();
@@ -77,7 +76,7 @@ public class QuickTimePlayer : MediaPlayerBase
 	/// The control must be parented and created before BeginInit so that its underlying ActiveX
 	/// object exists.
 	/// </summary>
-	private static AxQTControl CreateQtCTRL(Control owner)
+	private static AxQTControl CreateQuickTimeControl(Control owner)
 	{
 		var qt = new AxQTOControlLib.AxQTControl();
 		qt.Parent = owner;
@@ -123,19 +122,19 @@ public class QuickTimePlayer : MediaPlayerBase
 		this.quickTimeControl.URL = path;
 	}
 
-	public override void Play2()
+	public override void Play()
 	{
 		this.quickTimeControl.Movie.Play(Missing.Value);
 		this._isPlaying = true;
 	}
 
-	public override void Pause2()
+	public override void Pause()
 	{
 		this.quickTimeControl.Movie.Pause();
 		this._isPlaying = false;
 	}
 
-	public override void Seek(double seconds, bool autoOverload = false)
+	public override void Seek(double seconds, bool continuePlay = false)
 	{
 		QTMovie movie = this.quickTimeControl.Movie;
 		// Converts seconds to movie time units and clamps the result to one unit before the end,
@@ -175,10 +174,9 @@ public class QuickTimePlayer : MediaPlayerBase
 
 	public void OnQuickTimeEvent(object sender, _IQTControlEvents_QTEventEvent e)
 	{
-		_IQTControlEvents_QTEventEvent ev = e;
 		// Only the end-of-movie event is forwarded, as a completed playback; all events are
 		// traced.
-		if (ev.eventID == (int)QTEventIDsEnum.qtEventMovieDidEnd)
+		if (e.eventID == (int)QTEventIDsEnum.qtEventMovieDidEnd)
 		{
 			PlaybackStopped(true);
 		}

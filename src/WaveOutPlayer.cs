@@ -14,8 +14,8 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 	/// </summary>
 	protected WaveStream waveStream;
 
-	bool _exception;
-	bool _haveAutoErr;
+	bool _failed;
+	bool _opened;
 	bool _stopped;
 
 	public WaveOutPlayer()
@@ -24,13 +24,13 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 		{
 			this.waveOut = new WaveOut();
 			this.waveOut.PlaybackStopped += OnPlaybackStopped;
-			// _haveAutoErr is set only when the device opens; otherwise _exception flags the
+			// _opened is set only when the device opens; otherwise _failed flags the
 			// failure, and waveOut stays null.
-			this._haveAutoErr = true;
+			this._opened = true;
 		}
 		catch
 		{
-			this._exception = true;
+			this._failed = true;
 		}
 	}
 
@@ -71,7 +71,7 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 		this.waveStream = null;
 	}
 
-	public override void Play2()
+	public override void Play()
 	{
 		// Pausing an already playing device first makes Play restart it cleanly.
 		if (this.waveOut.PlaybackState == PlaybackState.Playing)
@@ -83,7 +83,7 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 		this._stopped = false;
 	}
 
-	public override void Pause2()
+	public override void Pause()
 	{
 		// At end of stream the output is not paused; the player is marked stopped so a later Seek
 		// pauses it.
@@ -96,7 +96,7 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 		this.waveOut.Pause();
 	}
 
-	public override void Seek(double seconds, bool autoOverload = false)
+	public override void Seek(double seconds, bool continuePlay = false)
 	{
 		this.waveStream.CurrentTime = TimeSpan.FromSeconds(seconds);
 
@@ -133,7 +133,7 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 
 	public override bool IsReady()
 	{
-		return this._haveAutoErr;
+		return this._opened;
 	}
 
 	public override bool CanLoop()
@@ -143,6 +143,6 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 
 	public override bool HasError()
 	{
-		return this._exception;
+		return this._failed;
 	}
 }

@@ -55,12 +55,12 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
         player = null;
     }
 
-    public override void Play2()
+    public override void Play()
     {
         player.controls.play();
     }
 
-    public override void Pause2()
+    public override void Pause()
     {
         player.controls.pause();
     }
@@ -78,8 +78,6 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
                     player.controls.currentPosition = inputTime;
                 };
 
-            var tempWorker = worker;
-
             if (seeking)
             {
                 seekPreservedPosition = inputTime;
@@ -89,7 +87,7 @@ public sealed class WindowsMediaTrack : MediaPlayerBase
                 seeking = true;
                 seekPreservedPosition = -1;
                 worker.RunWorkerCompleted += (sender, e) => {
-                    tempWorker.Dispose();
+                    worker.Dispose();
                 };
                 worker.RunWorkerAsync();
             }

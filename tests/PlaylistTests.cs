@@ -8,7 +8,7 @@ public class PlaylistTests
         Playlist playlist = new Playlist(null);
 
         playlist.Seek(5);
-        playlist.Play2();
+        playlist.Play();
 
         Assert.False(playlist.IsPlaying());
         Assert.Equal(-1, playlist.GetTime());

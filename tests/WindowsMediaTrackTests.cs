@@ -25,7 +25,7 @@ public class WindowsMediaTrackTests
         track.SetSource("lecture.wma");
         Assert.True(track.IsReady());
 
-        track.Play2();
+        track.Play();
 
         Assert.True(listener.Stopped);
         Assert.False(track.IsPlaying());

@@ -725,7 +725,7 @@ namespace AudioNote
 
 		protected void OnPauseClicked(object eventSender, RoutedEventArgs eventArgs)
 		{
-			playlist.Pause2();
+			playlist.Pause();
 			stopwatch.Stop();
 			UpdateControls(false, false);
 			TouchPad.AutoScrollEnabled = false;
@@ -733,7 +733,7 @@ namespace AudioNote
 
 		protected void OnResumeClicked(object eventSender, RoutedEventArgs eventArgs)
 		{
-			playlist.Play2();
+			playlist.Play();
 			stopwatch.Start();
 			UpdateControls(true, false);
 			TouchPad.AutoScrollEnabled = true;
@@ -762,7 +762,7 @@ namespace AudioNote
 		/// Called by the playlist. The UI work is marshalled through the Dispatcher, so this can be
 		/// called from a non-UI thread.
 		/// </summary>
-		public void PlaybackStopped(bool nextFile)
+		public void PlaybackStopped(bool completed)
 		{
 			stopwatch.Stop();
 
@@ -771,7 +771,7 @@ namespace AudioNote
 				UpdateControls(false, false);
 			}));
 		}
-		public void PlaybackError(object eventSender)
+		public void PlaybackError(object error)
 		{
 			stopwatch.Stop();
 
