@@ -23,9 +23,9 @@ namespace AudioNote.UI {
         /// fire around each command.
         /// </summary>
         public BetterInkCanvas() {
-            var pasteBinding = new CommandBinding(ApplicationCommands.Paste, Paste2);
-            var cutBinding = new CommandBinding(ApplicationCommands.Cut, Cut2);
-            var deleteBinding = new CommandBinding(ApplicationCommands.Delete, Delete2);
+            var pasteBinding = new CommandBinding(ApplicationCommands.Paste, OnPasteExecuted);
+            var cutBinding = new CommandBinding(ApplicationCommands.Cut, OnCutExecuted);
+            var deleteBinding = new CommandBinding(ApplicationCommands.Delete, OnDeleteExecuted);
             CommandBindings.Add(pasteBinding);
             CommandBindings.Add(cutBinding);
             CommandBindings.Add(deleteBinding);
@@ -56,7 +56,7 @@ namespace AudioNote.UI {
         /// Delete raises the same preview and after events as Cut, so listeners cannot tell the two
         /// apart.
         /// </summary>
-        private void Delete2(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+        private void OnDeleteExecuted(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
             if (_previewCut != null) {
                 _previewCut(this, EventArgs.Empty);
@@ -71,7 +71,7 @@ namespace AudioNote.UI {
             }     
         }
         
-        private void Cut2(object sender, System.Windows.Input.ExecutedRoutedEventArgs e) {
+        private void OnCutExecuted(object sender, System.Windows.Input.ExecutedRoutedEventArgs e) {
             if (_previewCut != null){
                 _previewCut(this, EventArgs.Empty);
             }
@@ -85,7 +85,7 @@ namespace AudioNote.UI {
         /// Pastes, raises the collected-stroke event for each pasted stroke, then centres the paste
         /// in the visible part of the nearest enclosing ScrollViewer.
         /// </summary>
-        private void Paste2(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+        private void OnPasteExecuted(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
             if (_previewPaste != null){
                 _previewPaste(this, EventArgs.Empty);
@@ -93,19 +93,17 @@ namespace AudioNote.UI {
             this.Paste();
             ScrollViewer sv = null;
             System.Windows.Media.Matrix deltam = System.Windows.Media.Matrix.Identity;
-            FrameworkElement iter = null;
             FrameworkElement parent = (FrameworkElement)this.Parent;
             // Walks the logical parents only; the cast throws if a parent is not a
             // FrameworkElement.
             while (parent != null) {
                 if (parent is ScrollViewer) {
-                    iter = parent;
+                    sv = (ScrollViewer)parent;
                     break;
                 }
                 parent = (FrameworkElement)parent.Parent;
             }
-            if (iter != null) {
-                sv = (ScrollViewer)iter;
+            if (sv != null) {
                 System.Windows.Point TL = sv.TranslatePoint(new System.Windows.Point(0, 0), this);
                 System.Windows.Point BR = sv.TranslatePoint(new System.Windows.Point(sv.ViewportWidth, sv.ViewportHeight), this);
                 // X is the middle of the canvas width plus the Margin setting, Y the middle of the

@@ -14,9 +14,9 @@ namespace AudioNote.UI {
 	/// </summary>
 	sealed class BetterScrollViewer : ScrollViewer {
         DispatcherTimer timer = null;
-        double delta;
+        double start;
         double dest;
-        int MILLIS = 10;
+        int STEPS = 10;
 
         public BetterScrollViewer() {
         }
@@ -26,7 +26,7 @@ namespace AudioNote.UI {
         /// restarts the easing from the current position. Only one timer is ever created.
         /// </summary>
         public void SmoothScrollTo(double newoffset) {
-            delta = VerticalOffset;
+            start = VerticalOffset;
             dest = newoffset;
             if(timer == null) {
                 timer = new DispatcherTimer(TimeSpan.FromMilliseconds(40), DispatcherPriority.Normal, new EventHandler(Callback), Dispatcher.CurrentDispatcher);
@@ -43,16 +43,16 @@ namespace AudioNote.UI {
         }
 
         void Callback(object sender, EventArgs e) {
-            // Each tick moves one tenth (MILLIS) of the start-to-target distance. For example,
+            // Each tick moves one tenth (STEPS) of the start-to-target distance. For example,
             // from 0 to 500 every tick adds 50, ten ticks at 40 ms, about 0.4 s.
-            double tmp = (dest - delta) / MILLIS + VerticalOffset;
+            double next = (dest - start) / STEPS + VerticalOffset;
             // Stops within one pixel of the target, or when the next step would pass the bottom of
             // the content. The final step snaps exactly to dest.
-            if(Math.Abs(tmp - dest) < 1.0 || tmp + ViewportHeight + 2 > ExtentHeight) {
+            if(Math.Abs(next - dest) < 1.0 || next + ViewportHeight + 2 > ExtentHeight) {
                 timer.Stop();
-                tmp = dest;
+                next = dest;
             }
-            ScrollToVerticalOffset(tmp);
+            ScrollToVerticalOffset(next);
         }
 
         /// <summary>

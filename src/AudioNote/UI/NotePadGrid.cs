@@ -13,7 +13,7 @@ namespace AudioNote.UI
 	public sealed class NotePadGrid : Grid
 	{
 		private TextBox Text_;
-		private BetterTextBox Normal;
+		private BetterTextBox textPad;
 		private Pen _smallLinePen, _smallLinePenYellow;
 		private Pen _largeLinePen, _largeLinePenYellow;
 
@@ -31,7 +31,7 @@ namespace AudioNote.UI
 		protected override void OnInitialized(EventArgs e)
 		{
 			base.OnInitialized(e);
-			Normal = (BetterTextBox)FindName("TextPad");
+			textPad = (BetterTextBox)FindName("TextPad");
 			Text_ = (TextBox)FindName("Text");
 			_smallLinePen = new Pen(new SolidColorBrush(Color.FromArgb(102, 0, 0, 255)), 1);
 			_smallLinePenYellow = new Pen(new SolidColorBrush(Color.FromArgb(153, 0, 0, 255)), 1);
@@ -58,7 +58,7 @@ namespace AudioNote.UI
 			// In the designer, fixed values are used: a line height of 20 and a height of 600.
 			var inDesignMode = System.ComponentModel.DesignerProperties.GetIsInDesignMode(this);
 			if (paper != NoteDocument.PaperStyle.Blank)
-				for (double i = Properties.Settings.Default.Header; i < (inDesignMode ? 600 : this.ActualHeight); i += (inDesignMode ? 20 : Normal.LineHeight))
+				for (double i = Properties.Settings.Default.Header; i < (inDesignMode ? 600 : this.ActualHeight); i += (inDesignMode ? 20 : textPad.LineHeight))
 					dc.DrawLine(pen0, new Point(0, i + penOffset), new Point(this.ActualWidth, i + penOffset));
 
 			if (paper == NoteDocument.PaperStyle.Graph)
@@ -66,10 +66,10 @@ namespace AudioNote.UI
 				// Steps back by whole line heights so columns stay aligned with margin − 5. For
 				// margin 65 and line height 20: 60→40→20→0, then +20 gives the first column at 20.
 				var offset = Properties.Settings.Default.Margin - 5.0;
-				while (offset > 0) offset -= Normal.LineHeight;
-				offset += Normal.LineHeight;
+				while (offset > 0) offset -= textPad.LineHeight;
+				offset += textPad.LineHeight;
 
-				for (double i = offset; i < this.ActualWidth; i += Normal.LineHeight)
+				for (double i = offset; i < this.ActualWidth; i += textPad.LineHeight)
 					dc.DrawLine(pen0, new Point(i + penOffset, 0), new Point(i + penOffset, this.ActualHeight));
 			}
 			else if (paper != NoteDocument.PaperStyle.Blank)
