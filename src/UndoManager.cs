@@ -4,60 +4,60 @@ using System.Windows.Ink;
 
 static class UndoManager
 {
-    static System.Collections.Generic.List<UndoState> mBackgroundModifiers = new System.Collections.Generic.List<UndoState>();
-    static System.Collections.Generic.List<UndoState> mBackgroundModifiersRedo = new System.Collections.Generic.List<UndoState>();
-    static UndoState mBackgroundModifiersCurrent = null;
+    static System.Collections.Generic.List<UndoState> undoStates = new System.Collections.Generic.List<UndoState>();
+    static System.Collections.Generic.List<UndoState> redoStates = new System.Collections.Generic.List<UndoState>();
+    static UndoState currentState = null;
 
     internal static void Reset()
     {
-        mBackgroundModifiers.Clear();
-        mBackgroundModifiersRedo.Clear();
-        mBackgroundModifiersCurrent = null;
+        undoStates.Clear();
+        redoStates.Clear();
+        currentState = null;
     }
 
     internal static void Record()
     {
-        mBackgroundModifiers.Add(new UndoState(SessionBase.CurrentNote, MainWindow.Instance.InkPad.Strokes, MainWindow.Instance.InkPad.GetSelectedStrokes()));
+        undoStates.Add(new UndoState(SessionBase.CurrentNote, MainWindow.Instance.InkPad.Strokes, MainWindow.Instance.InkPad.GetSelectedStrokes()));
         // Only the ten latest states are kept; a new edit clears the redo list.
-        if (mBackgroundModifiers.Count > 10)
-            mBackgroundModifiers.RemoveAt(0);
-        mBackgroundModifiersRedo.Clear();
-        mBackgroundModifiersCurrent = null;
+        if (undoStates.Count > 10)
+            undoStates.RemoveAt(0);
+        redoStates.Clear();
+        currentState = null;
     }
 
     static void ApplyState(UndoState item)
     {
         // Tags are kept from the live note across undo and redo, because they track audio files on
         // disk that undo must not drop.
-        var tmp = SessionBase.CurrentNote.Tags;
-        SessionBase.CurrentNote = item.session;
-        SessionBase.CurrentNote.Tags = tmp;
+        var tags = SessionBase.CurrentNote.Tags;
+        SessionBase.CurrentNote = item.note;
+        SessionBase.CurrentNote.Tags = tags;
         MainWindow.Instance.InkPad.Strokes = item.strokes;
         MainWindow.Instance.InkPad.Select(item.selectedStrokes);
         SessionBase.CurrentNote.Strokes = InkGroup.GroupStrokes(item.strokes);
-        mBackgroundModifiersCurrent = item;
+        currentState = item;
     }
 
 
     internal static void Undo()
     {
-        var item = mBackgroundModifiers[mBackgroundModifiers.Count - 1];
-        mBackgroundModifiers.RemoveAt(mBackgroundModifiers.Count - 1);
-        if (mBackgroundModifiersCurrent != null)
+        var item = undoStates[undoStates.Count - 1];
+        undoStates.RemoveAt(undoStates.Count - 1);
+        if (currentState != null)
         {
-            mBackgroundModifiersRedo.Add(mBackgroundModifiersCurrent);
-            if (mBackgroundModifiersRedo.Count > 10)
-                mBackgroundModifiersRedo.RemoveAt(0);
+            redoStates.Add(currentState);
+            if (redoStates.Count > 10)
+                redoStates.RemoveAt(0);
 
             ApplyState(item);
         }
         else
         {
             // On the first undo after an edit the live state is captured so Redo can return to it.
-            mBackgroundModifiersCurrent = new UndoState(SessionBase.CurrentNote, MainWindow.Instance.InkPad.Strokes, MainWindow.Instance.InkPad.GetSelectedStrokes());
-            mBackgroundModifiersRedo.Add(mBackgroundModifiersCurrent);
-            if (mBackgroundModifiersRedo.Count > 10)
-                mBackgroundModifiersRedo.RemoveAt(0);
+            currentState = new UndoState(SessionBase.CurrentNote, MainWindow.Instance.InkPad.Strokes, MainWindow.Instance.InkPad.GetSelectedStrokes());
+            redoStates.Add(currentState);
+            if (redoStates.Count > 10)
+                redoStates.RemoveAt(0);
 
             ApplyState(item);
         }
@@ -65,12 +65,12 @@ static class UndoManager
 
     internal static void Redo()
     {
-        var item = mBackgroundModifiersRedo[mBackgroundModifiersRedo.Count - 1];
-        mBackgroundModifiersRedo.RemoveAt(mBackgroundModifiersRedo.Count - 1);
+        var item = redoStates[redoStates.Count - 1];
+        redoStates.RemoveAt(redoStates.Count - 1);
         // Pushes the state being left back onto the undo list; both lists are capped at ten.
-        mBackgroundModifiers.Add(mBackgroundModifiersCurrent);
-        if (mBackgroundModifiers.Count > 10)
-            mBackgroundModifiers.RemoveAt(0);
+        undoStates.Add(currentState);
+        if (undoStates.Count > 10)
+            undoStates.RemoveAt(0);
         ApplyState(item);
     }
 
@@ -79,21 +79,21 @@ static class UndoManager
     /// </summary>
     internal static bool CanUndo()
     {
-        return mBackgroundModifiers.Count > 0;
+        return undoStates.Count > 0;
     }
     /// <summary>
     /// should be used to check whether user can do 'redo'
     /// </summary>
     internal static bool CanRedo()
     {
-        return mBackgroundModifiersRedo.Count > 0;
+        return redoStates.Count > 0;
     }
 }
 
 
 sealed class UndoState
 {
-    internal NoteDocument session;
+    internal NoteDocument note;
     internal StrokeCollection strokes;
     internal StrokeCollection selectedStrokes;
 
@@ -101,7 +101,7 @@ sealed class UndoState
     {
         // Note and strokes are copied so later edits do not change the saved state; the selection
         // is rebuilt by index to point at the copied strokes.
-        session = info.Duplicate();
+        note = info.Duplicate();
         this.strokes = strokes.Clone();
         selectedStrokes = new StrokeCollection();
         for (int i = 0; i < strokes.Count; i++)
