@@ -64,21 +64,21 @@ internal sealed class AudioNormalizer
 		Trace.WriteLine(newGain);
 	}
 
-	public void ApplyMovingAverage(byte[] buf, int summ)
+	public void ApplyMovingAverage(byte[] buf, int windowSize)
 	{
-		// Moving average over the last summ samples; the window starts zero-filled, so the first
-		// outputs are attenuated.
-		short[] bufSharp = new short[summ];
+		// Moving average over the last windowSize samples; the window starts zero-filled, so the
+		// first outputs are attenuated.
+		short[] window = new short[windowSize];
 		var pos = 0;
 		for (var i = 0; i < buf.Length; i += 2)
 		{
 			var sample = (short)((buf[i + 1] << 8) | buf[i + 0]);
-			bufSharp[pos++ % bufSharp.Length] = sample;
-			double total = bufSharp.Length;
+			window[pos++ % window.Length] = sample;
+			double total = window.Length;
 			int targetSample = 0;
-			for (var c = 0; c < summ; c++)
+			for (var c = 0; c < windowSize; c++)
 			{
-				targetSample += bufSharp[c];
+				targetSample += window[c];
 			}
 			sample      = (short)(targetSample / total);
 			buf[i + 1] = (byte)(sample >> 8);

@@ -12,7 +12,7 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 
 	private IAudioSource _adpcmCoder;
 
-	private AudioNormalizer _dcfilter;
+	private AudioNormalizer _normalizer;
 
 	private float _recordingMaxLevel = 1;
 
@@ -28,7 +28,7 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 		this._waveIn.WaveFormat = new WaveFormat(16000, 1);
 
 
-		this._dcfilter = new AudioNormalizer();
+		this._normalizer = new AudioNormalizer();
 		this._adpcmCoder = new WaveFormatConverter(new WaveFormat(16000, 1), new AdpcmWaveFormat(16000, 1));
 		
 		this._writer = new WaveFileWriter(path, new AdpcmWaveFormat(16000, 1));
@@ -108,7 +108,7 @@ public sealed class AudioRecorder : RecorderBase, IDisposable
 			
 
 
-			_dcfilter.Normalize(e.Buffer, _waveIn.WaveFormat);
+			_normalizer.Normalize(e.Buffer, _waveIn.WaveFormat);
 				
 			var buf = this._adpcmCoder.ReadSamples(e.Buffer, 0, e.BytesRecorded);
 			this._writer.Write(buf, 0, buf.Length);
