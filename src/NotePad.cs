@@ -1,10 +1,11 @@
 using System;
 
 /// <summary>
-/// Receives the file name once saving has finished.
+/// Told when saving has finished: error is null after a save that succeeded, else it holds the
+/// failure's message.
 /// </summary>
 internal interface ISaveNotifier {
-  void SaveFinished(string fileName);
+  void SaveFinished(string error);
 }
 
 public interface IRecordingFailureListener {

@@ -42,7 +42,7 @@ internal sealed class PackageWriter : SessionBase
         }
     }
 
-    protected override void Process()
+    protected override void Save()
     {
         try
         {
@@ -91,10 +91,10 @@ internal sealed class PackageWriter : SessionBase
         }
     }
 
-    protected override void ProcessFile(string path)
+    protected override void SaveAs(string path)
     {
         NotePath = path;
-        Process();
+        Save();
     }
 
     protected override List<string> ListFiles()

@@ -33,8 +33,8 @@ internal abstract class SessionBase
 
     protected abstract void Initialize();
     protected abstract void OpenNote(string path);
-    protected abstract void Process();
-    protected abstract void ProcessFile(string path);
+    protected abstract void Save();
+    protected abstract void SaveAs(string path);
     protected abstract List<string> ListFiles();
 
     internal static void Configure(ISaveNotifier notifier)
@@ -340,30 +340,30 @@ internal abstract class SessionBase
         }
     }
 
-    internal static void ExecuteDefault()
+    internal static void SaveNoteInBackground()
     {
-        Execute(false);
+        SaveNote(false);
     }
 
-    internal static void Execute(bool synchronous)
+    internal static void SaveNote(bool synchronous)
     {
-        // IsBusy is set here but not cleared; that is left to the backend's Process or to later
+        // IsBusy is set here but not cleared; that is left to the backend's Save or to later
         // calls.
         IsBusy = true;
         if (!synchronous)
         {
-            new Thread(new ThreadStart(backend.Process)).Start();
+            new Thread(new ThreadStart(backend.Save)).Start();
             return;
         }
-        backend.Process();
+        backend.Save();
     }
 
-    internal static void OpenFileInBackground(string path)
+    internal static void SaveNoteAsInBackground(string path)
     {
-        OpenFile(path, false);
+        SaveNoteAs(path, false);
     }
 
-    internal static void OpenFile(string path, bool synchronous)
+    internal static void SaveNoteAs(string path, bool synchronous)
     {
         PathRequest request = new PathRequest();
         request.FilePath = path;
@@ -377,10 +377,10 @@ internal abstract class SessionBase
         }
         if (!synchronous)
         {
-            new Thread(new ThreadStart(request.InvokeOpenFile)).Start();
+            new Thread(new ThreadStart(request.InvokeSaveAs)).Start();
             return;
         }
-        backend.ProcessFile(request.FilePath);
+        backend.SaveAs(request.FilePath);
     }
 
     /// <summary>
@@ -556,7 +556,7 @@ internal abstract class SessionBase
     /// <summary>
     /// Replaces the session's audio files by a single file of at most <paramref name="seconds"/> seconds.
     /// </summary>
-    public static void RecordSegment(double seconds)
+    public static void TrimAudio(double seconds)
     {
         IsBusy = true;
         try
@@ -619,9 +619,9 @@ internal abstract class SessionBase
     {
         public string FilePath;
 
-        public void InvokeOpenFile()
+        public void InvokeSaveAs()
         {
-            backend.ProcessFile(FilePath);
+            backend.SaveAs(FilePath);
         }
     }
 }

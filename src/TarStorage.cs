@@ -111,7 +111,7 @@ internal sealed class TarStorage : SessionBase
         }
     }
 
-    protected override void Process()
+    protected override void Save()
     {
         if (NotePath == null)
         {
@@ -260,7 +260,7 @@ internal sealed class TarStorage : SessionBase
         }
     }
 
-    protected override void ProcessFile(string path)
+    protected override void SaveAs(string path)
     {
         try
         {
@@ -268,7 +268,7 @@ internal sealed class TarStorage : SessionBase
             {
                 if (NotePath == null)
                 {
-                    // Creates an empty file when no note was saved yet; Process then skips reading
+                    // Creates an empty file when no note was saved yet; Save then skips reading
                     // an empty archive.
                     using (File.Open(path, FileMode.Create, FileAccess.Write))
                     {
@@ -281,7 +281,7 @@ internal sealed class TarStorage : SessionBase
                     File.Copy(NotePath, path, true);
                 }
                 NotePath = path;
-                Process();
+                Save();
             }
             catch
             {

@@ -63,7 +63,7 @@ namespace AudioNote
 		private bool strokeChanged;
 		private DispatcherTimer clickTimer;
 		private bool saveWhenFinished;
-		private string whereToGetFileSavedAt;
+		private string saveError;
 		private string pathPrintPreviewTempXps;
 		private double positionBeforeSave = -1;
 		private Button currentBullet;
@@ -1680,10 +1680,10 @@ namespace AudioNote
 		/// Only records the result. saveWorker_Tick polls these fields on the UI thread every 0.25
 		/// s and finishes the save there.
 		/// </summary>
-		public void SaveFinished(string path)
+		public void SaveFinished(string error)
 		{
 			saveWhenFinished = true;
-			whereToGetFileSavedAt = path;
+			saveError = error;
 		}
 
 		private void saveWorker_Tick(object sender, EventArgs eventArgs)
@@ -1692,7 +1692,7 @@ namespace AudioNote
 			{
 				_timerSaveWorker.Stop();
 
-				if (whereToGetFileSavedAt != null)
+				if (saveError != null)
 					ShowErrorMessage(4);
 
 				UpdateTitle();
@@ -2190,7 +2190,7 @@ namespace AudioNote
 				if (playlist.IsPlaying())
 					OnPauseClicked(null, null);
 
-				whereToGetFileSavedAt = null;
+				saveError = null;
 				saveWhenFinished = false;
 
 				SetBusy(true);
@@ -2201,9 +2201,9 @@ namespace AudioNote
 				playlist.Dispose();
 
 				if (path == null)
-					SessionBase.Execute(closing);
+					SessionBase.SaveNote(closing);
 				else
-					SessionBase.OpenFile(path, closing);
+					SessionBase.SaveNoteAs(path, closing);
 
 				_timerSaveWorker = new DispatcherTimer();
 				_timerSaveWorker.Tick += saveWorker_Tick;
@@ -2650,7 +2650,7 @@ namespace AudioNote
 			if (eventArgs.ButtonState == MouseButtonState.Pressed)
 			{
 				bulletTimer = new DispatcherTimer(TimeSpan.FromSeconds(0.5),
-					DispatcherPriority.Normal, displaySymbolSelector, Dispatcher.CurrentDispatcher);
+					DispatcherPriority.Normal, displayBulletPopup, Dispatcher.CurrentDispatcher);
 				bulletTimer.Start();
 
 				return;
@@ -2674,7 +2674,7 @@ namespace AudioNote
 			System.Diagnostics.Trace.WriteLine(m_PerformanceData);
 		}
 
-		private void displaySymbolSelector(object eventSender, EventArgs eventArgs)
+		private void displayBulletPopup(object eventSender, EventArgs eventArgs)
 		{
 			if (bulletTimer != null)
 			{
@@ -2683,26 +2683,26 @@ namespace AudioNote
 			}
 
 			// The popup lists the current style first, followed by the other two.
-			StackPanel trgt = BulletPlainButton.Parent as StackPanel;
+			StackPanel panel = BulletPlainButton.Parent as StackPanel;
 
-			trgt.Children.Clear();
+			panel.Children.Clear();
 			if (currentBullet == BulletPlainButton)
 			{
-				trgt.Children.Add(BulletPlainButton);
-				trgt.Children.Add(BulletDashedButton);
-				trgt.Children.Add(BulletDottedButton);
+				panel.Children.Add(BulletPlainButton);
+				panel.Children.Add(BulletDashedButton);
+				panel.Children.Add(BulletDottedButton);
 			}
 			if (currentBullet == BulletDashedButton)
 			{
-				trgt.Children.Add(BulletDashedButton);
-				trgt.Children.Add(BulletPlainButton);
-				trgt.Children.Add(BulletDottedButton);
+				panel.Children.Add(BulletDashedButton);
+				panel.Children.Add(BulletPlainButton);
+				panel.Children.Add(BulletDottedButton);
 			}
 			if (currentBullet == BulletDottedButton)
 			{
-				trgt.Children.Add(BulletDottedButton);
-				trgt.Children.Add(BulletPlainButton);
-				trgt.Children.Add(BulletDashedButton);
+				panel.Children.Add(BulletDottedButton);
+				panel.Children.Add(BulletPlainButton);
+				panel.Children.Add(BulletDashedButton);
 			}
 
 			BulletPopup.IsOpen = true;
@@ -3157,7 +3157,7 @@ namespace AudioNote
 
 				worker.DoWork += new DoWorkEventHandler((sender, e) =>
 				{
-					SessionBase.RecordSegment(offset);
+					SessionBase.TrimAudio(offset);
 				});
 				worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((sender, e) =>
 				{
@@ -3175,7 +3175,7 @@ namespace AudioNote
 			}
 		}
 
-		protected void OnImportAudioExecuted(object eventSender, RoutedEventArgs eventArgs)
+		protected void OnExportAudioExecuted(object eventSender, RoutedEventArgs eventArgs)
 		{
 			if (recorder.IsRecording())
 				StopRecording(null, null);
