@@ -126,8 +126,7 @@ internal sealed class NoteDocument
             {
                 var data = new byte[stream.Length];
                 stream.Read(data, 0, data.Length);
-                var xml = Encoding.UTF8.GetString(data);
-                reader.LoadXml(xml);
+                reader.LoadXml(Encoding.UTF8.GetString(data));
             }
         }
         else if (location.StartsWith("<?xml"))

@@ -20,8 +20,7 @@ internal sealed class SegmentStream : FileStream
 
     public static SegmentStream OpenSegment(string uri)
     {
-        CacheKey key = CacheKey.Parse(uri);
-        return OpenDescriptor(key);
+        return OpenDescriptor(CacheKey.Parse(uri));
     }
 
     public static SegmentStream OpenDescriptor(CacheKey key)

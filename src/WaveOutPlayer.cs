@@ -109,16 +109,12 @@ public abstract class WaveOutPlayer : MediaPlayerBase
 
 	public override double GetTotalTime()
 	{
-		TimeSpan timeSpan = waveStream.TotalTime;
-
-		return timeSpan.TotalSeconds;
+		return waveStream.TotalTime.TotalSeconds;
 	}
 
 	public override double GetTime()
 	{
-		TimeSpan timeSpan = waveStream.CurrentTime;
-
-		return timeSpan.TotalSeconds;
+		return waveStream.CurrentTime.TotalSeconds;
 	}
 
 	public override bool IsPlaying()

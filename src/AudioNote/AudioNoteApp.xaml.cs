@@ -29,10 +29,7 @@ namespace AudioNote
             }
             else
             {
-                Assembly currentAssembly = Assembly.GetEntryAssembly();
-                AssemblyName nameAssembly = currentAssembly.GetName();
-                Version ver = nameAssembly.Version;
-                return ver;
+                return Assembly.GetEntryAssembly().GetName().Version;
             }
         }
 
@@ -44,15 +41,12 @@ namespace AudioNote
 
         internal static Version GetOsVersion()
         {
-            OperatingSystem os = Environment.OSVersion;
-            Version version = os.Version;
-            return version;
+            return Environment.OSVersion.Version;
         }
 
         internal static Version GetClrVersion()
         {
-            Version version = Environment.Version;
-            return version;
+            return Environment.Version;
         }
 
         /// <summary>
@@ -137,9 +131,7 @@ namespace AudioNote
             if (GetCurrentVersion().Revision == 0)
             return;
 
-            Exception ex = (Exception)e.ExceptionObject;
-            
-            ReportError(ex);
+            ReportError((Exception)e.ExceptionObject);
         }
     }
 }

@@ -27,12 +27,10 @@ namespace AudioNote.UI
 
 		public void LoadLicenseText(object sender, EventArgs e)
 		{
-			string EULAText;
 			using (var reader = new StreamReader(Tempest.EULAResource))
 			{
-				EULAText = reader.ReadToEnd();
+				Text.Text = reader.ReadToEnd();
 			}
-			Text.Text = EULAText;
 		}
 
 		/// <summary>
