@@ -20,14 +20,14 @@ namespace AudioNote.UI {
     private Viewbox notePadViewbox;
     private bool isEnabled = false;
     internal bool AutoScrollEnabled = false;
-    private double simulatedDumpY = -1.0;
+    private double playbackTime = -1.0;
     private double paddingToStart;
     private double headerOffset;
-    private double _fullDumpEndY = double.MaxValue;
+    private double _topMatchY = double.MaxValue;
     private List<WordRange> exposedRegions = new List<WordRange>();
     private List<WordRange> _exposedRegionsPrev;
     private StrokeCollection _includedStrokes = new StrokeCollection();
-    private StrokeCollection _strokesPretreated;
+    private StrokeCollection _previousStrokes;
     private ElapsedTimer timer = new ElapsedTimer();
     private string _includedText;
     private Rect[] _includedRects;
@@ -74,10 +74,10 @@ namespace AudioNote.UI {
     /// Recomputes which words and strokes fall inside the window from 0.25 before to 3 after their
     /// recorded time, and redraws only when that set changed.
     /// </summary>
-    internal void UpdateMatchesAt(double screenOffsetToLine) {
+    internal void UpdateMatchesAt(double time) {
       timer.Start("ExposeUpToLine");
-      _fullDumpEndY = double.MaxValue;
-      simulatedDumpY = screenOffsetToLine;
+      _topMatchY = double.MaxValue;
+      playbackTime = time;
 
       _exposedRegionsPrev = exposedRegions;
       exposedRegions = new List<WordRange>();
@@ -89,8 +89,8 @@ namespace AudioNote.UI {
         if(!((index == 0 || char.IsWhiteSpace(text[index - 1])) && !char.IsWhiteSpace(text[index])))
           continue;
 
-        double wordLocation = SessionBase.CurrentNote.CharacterTimes[index];
-        if(simulatedDumpY <= wordLocation - 0.25 || simulatedDumpY >= wordLocation + 3) continue;
+        double wordTime = SessionBase.CurrentNote.CharacterTimes[index];
+        if(playbackTime <= wordTime - 0.25 || playbackTime >= wordTime + 3) continue;
         int wordStart = index;
         int indexOfLine = textBox.GetLineIndexFromCharacterIndex(index);
         int wordEnd;
@@ -102,22 +102,22 @@ namespace AudioNote.UI {
         index = wordEnd - 1;
       }
 
-      this._strokesPretreated = Strokes;
+      this._previousStrokes = Strokes;
       _includedStrokes = new StrokeCollection();
       foreach(Stroke stroke in inkCanvas.Strokes) {
         // Strokes without a time value get -1, which keeps them out of the window for positions of
         // 2 or more.
         double strokeTime = stroke.ContainsPropertyData(InkGroup.TimeGuid) ? (double)stroke.GetPropertyData(InkGroup.TimeGuid) : -1.0;
-        if(simulatedDumpY <= strokeTime - 0.25 || simulatedDumpY >= strokeTime + 3) continue;
+        if(playbackTime <= strokeTime - 0.25 || playbackTime >= strokeTime + 3) continue;
 
         // The stroke is copied and recoloured, so the strokes in inkCanvas keep their colour.
         Stroke simulatedStroke = stroke.Clone();
         simulatedStroke.DrawingAttributes.Color = Colors.Blue;
         _includedStrokes.Add(simulatedStroke);
-        _fullDumpEndY = Math.Min(_fullDumpEndY, simulatedStroke.GetBounds().Y);
+        _topMatchY = Math.Min(_topMatchY, simulatedStroke.GetBounds().Y);
       }
 
-      bool strokesNotCompletelyEqual = !strokesAreEqual(_strokesPretreated, _includedStrokes);
+      bool strokesNotCompletelyEqual = !strokesAreEqual(_previousStrokes, _includedStrokes);
       if(strokesNotCompletelyEqual) Strokes = _includedStrokes;
 
       if(!exposedRegionsAreEqual(exposedRegions, _exposedRegionsPrev) || strokesNotCompletelyEqual)
@@ -153,13 +153,13 @@ namespace AudioNote.UI {
       if(isEnabled == true) {
         timer.Start("detectpass");
         foreach(WordRange wordBoundary in exposedRegions) {
-          _fullDumpEndY = Math.Min(_fullDumpEndY, TryRenderRegion(drawingContext, wordBoundary));
+          _topMatchY = Math.Min(_topMatchY, TryRenderRegion(drawingContext, wordBoundary));
         }
 
-        // _fullDumpEndY holds the topmost highlighted Y; auto-scroll runs only if something was
+        // _topMatchY holds the topmost highlighted Y; auto-scroll runs only if something was
         // highlighted.
-        if(AutoScrollEnabled && _fullDumpEndY < double.MaxValue)
-          scrollViewer.SmoothScrollTo(FullDumpScrollOffsetFromTextOffset(_fullDumpEndY, true));
+        if(AutoScrollEnabled && _topMatchY < double.MaxValue)
+          scrollViewer.SmoothScrollTo(FullDumpScrollOffsetFromTextOffset(_topMatchY, true));
         timer.Stop();
       }
     }
