@@ -17,13 +17,13 @@ namespace AudioNote.UI {
     /// Maps each category name to the string of its symbols, which is shown as the clickable text.
     /// </summary>
     private Dictionary<string, string> categoriesToSymbols = new Dictionary<string, string>() {
-      {NoteStrings.SymbolCategoryBrackets, StringExtensions.Selector_Brackets },
-      {NoteStrings.SymbolCategoryArrows, StringExtensions.Selector_Arrows },
-      {NoteStrings.SymbolCategoryMath, StringExtensions.Selector_Math },
-      {NoteStrings.SymbolCategoryGreek, StringExtensions.Selector_Greek },
-      {NoteStrings.SymbolCategorySigns, StringExtensions.Selector_Signs },
-      {NoteStrings.SymbolCategoryCurrency, StringExtensions.Selector_Currency },
-      {NoteStrings.SymbolCategoryPuzzle, StringExtensions.Selector_Puzzle },
+      {NoteStrings.SymbolCategoryBrackets, SymbolSets.Selector_Brackets },
+      {NoteStrings.SymbolCategoryArrows, SymbolSets.Selector_Arrows },
+      {NoteStrings.SymbolCategoryMath, SymbolSets.Selector_Math },
+      {NoteStrings.SymbolCategoryGreek, SymbolSets.Selector_Greek },
+      {NoteStrings.SymbolCategorySigns, SymbolSets.Selector_Signs },
+      {NoteStrings.SymbolCategoryCurrency, SymbolSets.Selector_Currency },
+      {NoteStrings.SymbolCategoryPuzzle, SymbolSets.Selector_Puzzle },
     };
     public SymbolSelector() {
       InitializeComponent();

@@ -3,7 +3,7 @@ namespace AudioNote.UI
     /// <summary>
     /// The symbols of each category of the symbol picker, separated by spaces.
     /// </summary>
-    internal static class StringExtensions
+    internal static class SymbolSets
     {
         internal const string Selector_Brackets = "( ) [ ] { } ⟨ ⟩ « » ‹ › 「 」";
         internal const string Selector_Arrows = "← → ↑ ↓ ↔ ↕ ⇐ ⇒ ⇔ ↗ ↘ ↙ ↖";
