@@ -162,12 +162,12 @@ public sealed class InkGroup
                     // stored on the stroke.
                     double strokeTime = -1;
                     int strokeIndex = -1;
-                    foreach (XmlNode node2 in strokeProperty)
+                    foreach (XmlNode entry in strokeProperty)
                     {
-                        if (node2.Name == "name") { curName = node2.InnerText; }
+                        if (entry.Name == "name") { curName = entry.InnerText; }
                         else
                         {
-                            if (curName != null) { curValue = node2.InnerText; }
+                            if (curName != null) { curValue = entry.InnerText; }
                         }
                         // A "name" node sets the key and the next non-name node gives its value.
                         // Both are cleared after use, so each pair is handled once.
@@ -253,12 +253,12 @@ public sealed class InkGroup
                     int strokeIndex = -1;
                     // A stroke with no colour entries ends up fully transparent black.
                     float r = 0, g = 0, b = 0, a = 0;
-                    foreach (XmlNode node2 in strokeProperty)
+                    foreach (XmlNode entry in strokeProperty)
                     {
-                        if (node2.Name == "name") { curName = node2.InnerText; }
+                        if (entry.Name == "name") { curName = entry.InnerText; }
                         else
                         {
-                            if (curName != null) { curValue = node2.InnerText; }
+                            if (curName != null) { curValue = entry.InnerText; }
                         }
                         if (curName != null && curValue != null)
                         {
@@ -295,7 +295,7 @@ public sealed class InkGroup
                             }
                             if (curName == "StylusPoints")
                             {
-                                XmlNodeList points_in = node2.ChildNodes;
+                                XmlNodeList points_in = entry.ChildNodes;
                                 // Child nodes alternate X then Y, so they are read two at a time.
                                 for (int index = 0; index < points_in.Count; index += 2)
                                 {
