@@ -47,7 +47,7 @@ namespace AudioNote.UI {
     /// Bound to the previous button: walks matches backwards and selects the last one before the
     /// caret, wrapping to the final match when none is earlier.
     /// </summary>
-    void reFindNext_Click(object sender, RoutedEventArgs e) {
+    void FindPrevious_Click(object sender, RoutedEventArgs e) {
       List<int> allResults = IndicesOfResults();
       
       SearchTextBox.Background = allResults.Count > 0 ? Brushes.White : Brushes.Red;
@@ -98,7 +98,7 @@ namespace AudioNote.UI {
     /// Used by the option check boxes: clearing the current result first lets the search restart
     /// from the caret under the new options.
     /// </summary>
-    void FindPrevious_Click(object sender, RoutedEventArgs e) {
+    void SearchOption_Click(object sender, RoutedEventArgs e) {
       textPad.SetSearchResult(textPad.CaretIndex, 0);
       FindNext_Click(sender, e);
     }
