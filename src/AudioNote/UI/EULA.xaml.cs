@@ -27,7 +27,7 @@ namespace AudioNote.UI
 
 		public void LoadLicenseText(object sender, EventArgs e)
 		{
-			using (var reader = new StreamReader(Tempest.EULAResource))
+			using (var reader = new StreamReader(EmbeddedResources.EULAResource))
 			{
 				Text.Text = reader.ReadToEnd();
 			}

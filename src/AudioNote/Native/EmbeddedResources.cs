@@ -2,14 +2,14 @@ using System.IO;
 
 namespace AudioNote.Native
 {
-    internal static class Tempest
+    internal static class EmbeddedResources
     {
         /// <summary>
         /// The license agreement, embedded as a text file.
         /// </summary>
         internal static Stream EULAResource
         {
-            get { return typeof(Tempest).Assembly.GetManifestResourceStream("EULA.txt"); }
+            get { return typeof(EmbeddedResources).Assembly.GetManifestResourceStream("EULA.txt"); }
         }
     }
 }
