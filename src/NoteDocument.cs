@@ -32,11 +32,11 @@ internal sealed class NoteDocument
     internal PaperStyle Paper = Settings.Default.DefaultPaper;
     internal string Caption;
     internal bool IsMarked;
-    internal double Scale;
+    internal double AudioLength;
     internal List<double> CharacterTimes;
     internal List<int> CharacterFlags;
     internal List<InkGroup> Strokes = new List<InkGroup>();
-    internal int PageHeight = 768;
+    internal int PageWidth = 768;
     internal int PageNumber = 1;
     internal string Header = string.Empty;
     /// <summary>
@@ -79,7 +79,7 @@ internal sealed class NoteDocument
     public override string ToString()
     {
         return string.Format("Title:{0}, Date:{1}, TimePaused:{2}, Written time:{3}, Parts:{4}, Time:{5}, Samples: {6}, Text: {7}, Images: {8}, DefaultPaper: {9}, Markers: {10}",
-                             Title, Author, CreatedTime, ModifiedTime, Tags.Count, Scale, CharacterTimes.Count, Text.Length, Strokes.Count, Paper, CharacterFlags.Count);
+                             Title, Author, CreatedTime, ModifiedTime, Tags.Count, AudioLength, CharacterTimes.Count, Text.Length, Strokes.Count, Paper, CharacterFlags.Count);
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ internal sealed class NoteDocument
     /// </summary>
     internal bool HasSameContent(NoteDocument other)
     {
-        return !(Title != other.Title || Author != other.Author || Tags.Count != other.Tags.Count || Scale != other.Scale ||
+        return !(Title != other.Title || Author != other.Author || Tags.Count != other.Tags.Count || AudioLength != other.AudioLength ||
                  CharacterTimes.Count != other.CharacterTimes.Count || Text != other.Text || Strokes.Count != other.Strokes.Count ||
                  Paper != other.Paper || CharacterFlags.Count != other.CharacterFlags.Count ||
                  !CreatedTime.Equals(other.CreatedTime) || !ModifiedTime.Equals(other.ModifiedTime));
@@ -197,7 +197,7 @@ internal sealed class NoteDocument
                         note.Author = curContent;
                         break;
                     case XmlElementName.Time:
-                        note.Scale = Double.Parse(curContent);
+                        note.AudioLength = Double.Parse(curContent);
                         break;
                     case XmlElementName.Sample:
                         // Values are parsed with the current culture, as ToXml writes them, so
@@ -211,7 +211,7 @@ internal sealed class NoteDocument
                         note.Strokes = InkGroup.ParseGroups(elemList[i]);
                         break;
                     case XmlElementName.Version:
-                        note.PageHeight = Int32.Parse(curContent);
+                        note.PageWidth = Int32.Parse(curContent);
                         break;
                     case XmlElementName.PartLocation:
                         note.Tags = ParseStringArr(curElemNode);
@@ -234,9 +234,9 @@ internal sealed class NoteDocument
         if (!note.IsConsistent())
             throw new InvalidNoteException();
 
-        // Without ink strokes the page height goes back to the default of 768.
-        if (note.PageHeight != 768 && note.Strokes.Count == 0)
-            note.PageHeight = 768;
+        // Without ink strokes the page width goes back to the default of 768.
+        if (note.PageWidth != 768 && note.Strokes.Count == 0)
+            note.PageWidth = 768;
 
         return note;
     }
@@ -264,8 +264,8 @@ internal sealed class NoteDocument
         // Integer division drops sub-second ticks, so the time is saved in whole seconds.
         AppendPair(sb, XmlElementName.Date, (dateUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
         AppendPair(sb, XmlElementName.LastChange, (lastChangeUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
-        AppendPair(sb, XmlElementName.Version, PageHeight);
-        AppendPair(sb, XmlElementName.Time, Scale);
+        AppendPair(sb, XmlElementName.Version, PageWidth);
+        AppendPair(sb, XmlElementName.Time, AudioLength);
         AppendPair(sb, XmlElementName.Title, Title);
 
         AppendKey(sb, XmlElementName.Sample);
