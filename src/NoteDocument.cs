@@ -21,7 +21,8 @@ internal sealed class NoteDocument
         Text = string.Empty,
         Author = string.Empty;
     /// <summary>
-    /// The date the note was created.
+    /// The date the note was created, truncated to whole seconds, matching the whole-second values
+    /// that ToXml writes, so a saved note compares equal after reloading.
     /// </summary>
     internal DateTime CreatedTime = new DateTime(DateTime.Now.Ticks / 10000000 * 10000000);
     /// <summary>
@@ -39,10 +40,6 @@ internal sealed class NoteDocument
     internal int PageWidth = 768;
     internal int PageNumber = 1;
     internal string Header = string.Empty;
-    /// <summary>
-    /// CreatedTime is truncated to whole seconds, matching the whole-second values that ToXml
-    /// writes, so a saved note compares equal after reloading.
-    /// </summary>
     internal string Generator = AudioNote.App.GetVersionString();
     internal long Version;
 
