@@ -6,6 +6,6 @@ namespace AudioNote.Native
     internal static class Strings
     {
         internal const string PDFViewerForbiddenFolders = "PDF files in system folders cannot be opened.";
-        internal const string PDFViewerUnexpectedGhostScriptOutput = "The PDF tool did not report a page size.";
+        internal const string PDFViewerUnexpectedPdfInfoOutput = "The PDF tool did not report a page size.";
     }
 }

@@ -5,8 +5,8 @@ namespace AudioNote.UI
     /// </summary>
     internal static class NoteStrings
     {
-        internal const string FindNext_Radio = "Find Next";
-        internal const string FindNext_Key = "FindNext";
+        internal const string FindNext_Text = "Find Next";
+        internal const string FindNext_Name = "FindNext";
         internal const string SymbolCategoryBrackets = "Brackets";
         internal const string SymbolCategoryArrows = "Arrows";
         internal const string SymbolCategoryMath = "Math";

@@ -69,7 +69,7 @@ namespace AudioNote.UI
 			}
 			var regex = @"Page\s+(\d+)\s+size:\s+(\d+\.?\d*)\s+x\s+(\d+\.?\d*)\s+pts";
 			var match = Regex.Match(output, regex);
-			if (!match.Success) throw new Exception(Strings.PDFViewerUnexpectedGhostScriptOutput);
+			if (!match.Success) throw new Exception(Strings.PDFViewerUnexpectedPdfInfoOutput);
 
 			var pageCount = int.Parse(match.Groups[1].Value);
 			var width = double.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);

@@ -8,7 +8,7 @@ using System.Windows.Media;
 namespace AudioNote.UI {
   public partial class Search : UserControl {
     public BetterTextBox textPad;
-    public static RoutedUICommand FindNext = new RoutedUICommand(NoteStrings.FindNext_Radio, NoteStrings.FindNext_Key, typeof(Search), new InputGestureCollection());
+    public static RoutedUICommand FindNext = new RoutedUICommand(NoteStrings.FindNext_Text, NoteStrings.FindNext_Name, typeof(Search), new InputGestureCollection());
 
     public Search() {
       InitializeComponent();
