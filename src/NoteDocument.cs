@@ -33,7 +33,7 @@ internal sealed class NoteDocument
     internal PaperStyle Paper = Settings.Default.DefaultPaper;
     internal string Caption;
     internal bool IsMarked;
-    internal double AudioLength;
+    internal double Scale;
     internal List<double> CharacterTimes;
     internal List<int> CharacterFlags;
     internal List<InkGroup> Strokes = new List<InkGroup>();
@@ -76,7 +76,7 @@ internal sealed class NoteDocument
     public override string ToString()
     {
         return string.Format("Title:{0}, Date:{1}, TimePaused:{2}, Written time:{3}, Parts:{4}, Time:{5}, Samples: {6}, Text: {7}, Images: {8}, DefaultPaper: {9}, Markers: {10}",
-                             Title, Author, CreatedTime, ModifiedTime, Tags.Count, AudioLength, CharacterTimes.Count, Text.Length, Strokes.Count, Paper, CharacterFlags.Count);
+                             Title, Author, CreatedTime, ModifiedTime, Tags.Count, Scale, CharacterTimes.Count, Text.Length, Strokes.Count, Paper, CharacterFlags.Count);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ internal sealed class NoteDocument
     /// </summary>
     internal bool HasSameContent(NoteDocument other)
     {
-        return !(Title != other.Title || Author != other.Author || Tags.Count != other.Tags.Count || AudioLength != other.AudioLength ||
+        return !(Title != other.Title || Author != other.Author || Tags.Count != other.Tags.Count || Scale != other.Scale ||
                  CharacterTimes.Count != other.CharacterTimes.Count || Text != other.Text || Strokes.Count != other.Strokes.Count ||
                  Paper != other.Paper || CharacterFlags.Count != other.CharacterFlags.Count ||
                  !CreatedTime.Equals(other.CreatedTime) || !ModifiedTime.Equals(other.ModifiedTime));
@@ -194,7 +194,7 @@ internal sealed class NoteDocument
                         note.Author = curContent;
                         break;
                     case XmlElementName.Time:
-                        note.AudioLength = Double.Parse(curContent);
+                        note.Scale = Double.Parse(curContent);
                         break;
                     case XmlElementName.Sample:
                         // Values are parsed with the current culture, as ToXml writes them, so
@@ -262,7 +262,7 @@ internal sealed class NoteDocument
         AppendPair(sb, XmlElementName.Date, (dateUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
         AppendPair(sb, XmlElementName.LastChange, (lastChangeUtc.Ticks - 9783072000000000 - UnixEpoch) / 10000000);
         AppendPair(sb, XmlElementName.Version, PageWidth);
-        AppendPair(sb, XmlElementName.Time, AudioLength);
+        AppendPair(sb, XmlElementName.Time, Scale);
         AppendPair(sb, XmlElementName.Title, Title);
 
         AppendKey(sb, XmlElementName.Sample);

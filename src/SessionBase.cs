@@ -222,9 +222,9 @@ internal abstract class SessionBase
                     {
                         AudioFiles.Add(file);
                         CurrentNote.Tags.Add(name);
-                        // An audio length of 0 is set to -1 when such recordings are added.
-                        if (CurrentNote.AudioLength == 0d)
-                            CurrentNote.AudioLength = -1d;
+                        // A scale of 0 is set to -1 when such recordings are added.
+                        if (CurrentNote.Scale == 0d)
+                            CurrentNote.Scale = -1d;
                     }
                 }
 
@@ -580,7 +580,7 @@ internal abstract class SessionBase
             }
             // On success the single exported file replaces all tags and audio files of the
             // session.
-            CurrentNote.AudioLength = seconds;
+            CurrentNote.Scale = seconds;
             CurrentNote.Tags.Clear();
             CurrentNote.Tags.Add(path.Substring(path.LastIndexOf('\\') + 1));
             CurrentNote.ModifiedTime = DateTime.Now;

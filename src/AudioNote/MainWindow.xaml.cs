@@ -206,7 +206,7 @@ namespace AudioNote
 					// The total time is the audio already stored plus the current take. For
 					// example, 250 s stored plus 60 s recorded shows "5:10" and also reaches the
 					// 300 s demo limit.
-					double allValue = SessionBase.CurrentNote.AudioLength + recorder.elapsedSeconds;
+					double allValue = SessionBase.CurrentNote.Scale + recorder.elapsedSeconds;
 					RecordingTimeText.Text = string.Format("（{0}:{1}）",
 						((int)(allValue / 60)).ToString(), ((int)(allValue % 60)).ToString("00"));
 
@@ -546,11 +546,11 @@ namespace AudioNote
 
 		private void UpdateControls(bool playing, bool recording)
 		{
-			// A negative value is replaced by the note's stored AudioLength, so a note can show its
+			// A negative value is replaced by the note's stored Scale, so a note can show its
 			// total length even before the playlist reports one.
 			double duration = playlist.GetTotalTime();
 			if (duration < 0)
-				duration = SessionBase.CurrentNote.AudioLength;
+				duration = SessionBase.CurrentNote.Scale;
 
 			bool hasAudio = duration > 0 || (duration == -1 && SessionBase.CurrentNote.Tags.Count > 0);
 
@@ -620,7 +620,7 @@ namespace AudioNote
 			// recording is enforced by timeClockTimer.
 			if (!LicenseManager.IsLicensed())
 			{
-				if (SessionBase.CurrentNote.AudioLength >= DemoSeconds)
+				if (SessionBase.CurrentNote.Scale >= DemoSeconds)
 				{
 					DemoStopWindow demoWindow = new DemoStopWindow();
 					demoWindow.Owner = this;
@@ -678,9 +678,9 @@ namespace AudioNote
 			recorder.StopRecording();
 
 			timeClockTimer.Stop();
-			// AudioLength accumulates the length of every take. It is read here before anything else
-			// can reset elapsedSeconds.
-			SessionBase.CurrentNote.AudioLength += recorder.elapsedSeconds;
+			// Scale accumulates the length of every take. It is read here before anything else can
+			// reset elapsedSeconds.
+			SessionBase.CurrentNote.Scale += recorder.elapsedSeconds;
 
 			// The newest entry of AudioFiles is taken to be the take that just finished, so it is
 			// added to the playlist.
@@ -833,7 +833,7 @@ namespace AudioNote
 
 		/// <summary>
 		/// While recording, the time is the stored audio length plus the current take, so text and
-		/// ink typed now point to the right place. A duration of -1 falls back to AudioLength.
+		/// ink typed now point to the right place. A duration of -1 falls back to Scale.
 		/// </summary>
 		private double getCurrentTime()
 		{
@@ -844,7 +844,7 @@ namespace AudioNote
 			{
 				double duration = playlist.GetTotalTime();
 				if (duration == -1)
-					duration = SessionBase.CurrentNote.AudioLength;
+					duration = SessionBase.CurrentNote.Scale;
 				return recorder.elapsedSeconds + duration;
 			}
 
